@@ -71,20 +71,20 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe sbyte* MetaTypeToName(LorlalorWa.Daisy3MetaType type);
+    internal static unsafe partial sbyte* MetaTypeToName(LorlalorWa.Daisy3MetaType type);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe ushort* MetaTypeToLabel(LorlalorWa.Daisy3MetaType type, int language);
+    internal static unsafe partial ushort* MetaTypeToLabel(LorlalorWa.Daisy3MetaType type, int language);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe LorlalorWa.Daisy3MetaType MetaTypeFromName(sbyte* name);
+    internal static unsafe partial LorlalorWa.Daisy3MetaType MetaTypeFromName(sbyte* name);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern bool MetaTypeIsRequired(LorlalorWa.Daisy3MetaType type);
+    internal static partial bool MetaTypeIsRequired(LorlalorWa.Daisy3MetaType type);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -119,7 +119,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe bool ListRemove(CCC.InnerLinkList* list, uint pos);
+    internal static unsafe partial bool ListRemove(CCC.InnerLinkList* list, uint pos);
 
     [return: MarshalAs(UnmanagedType.U1)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -178,11 +178,11 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.InnerLinkList* ListInit(CCC.InnerLinkList* list);
+    internal static unsafe partial CCC.InnerLinkList* ListInit(CCC.InnerLinkList* list);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ListFree(CCC.InnerLinkList* list);
+    internal static unsafe partial void ListFree(CCC.InnerLinkList* list);
 
     [return: MarshalAs(UnmanagedType.U1)]
     [SuppressUnmanagedCodeSecurity]
@@ -191,15 +191,15 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe uint ListCount(CCC.InnerLinkList* list);
+    internal static unsafe partial uint ListCount(CCC.InnerLinkList* list);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ListClear(CCC.InnerLinkList* list);
+    internal static unsafe partial void ListClear(CCC.InnerLinkList* list);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void* ListAt(CCC.InnerLinkList* list, uint pos);
+    internal static unsafe partial void* ListAt(CCC.InnerLinkList* list, uint pos);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -236,7 +236,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void ListAppend(CCC.InnerLinkList* list, void* element);
+    internal static unsafe partial void ListAppend(CCC.InnerLinkList* list, void* element);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -244,23 +244,23 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.aj* JsonValueGetString(CCC.JsonValue* value);
+    internal static unsafe partial CCC.aj* JsonValueGetString(CCC.JsonValue* value);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe sbyte* JsonValueGetChars(CCC.JsonValue* value);
+    internal static unsafe partial sbyte* JsonValueGetChars(CCC.JsonValue* value);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.JsonValue* JsonValueAt(CCC.JsonValue* value, uint index);
+    internal static unsafe partial CCC.JsonValue* JsonValueAt(CCC.JsonValue* value, uint index);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe uint JsonValueCount(CCC.JsonValue* value);
+    internal static unsafe partial uint JsonValueCount(CCC.JsonValue* value);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe sbyte* StringChars(CCC.aj* text);
+    internal static unsafe partial sbyte* StringChars(CCC.aj* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -305,7 +305,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.JsonValue* JsonDictGet(CCC.JsonDict* dict, sbyte* key);
+    internal static unsafe partial CCC.JsonValue* JsonDictGet(CCC.JsonDict* dict, sbyte* key);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -315,12 +315,12 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern bool EngineStartup();
+    internal static partial bool EngineStartup();
 
     [return: MarshalAs(UnmanagedType.U1)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern bool EngineShutdown();
+    internal static partial bool EngineShutdown();
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -333,60 +333,60 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe LorlalorWa.DaisyFarmProj* DaisyFarmProjInit(LorlalorWa.DaisyFarmProj* project);
+    internal static unsafe partial LorlalorWa.DaisyFarmProj* DaisyFarmProjInit(LorlalorWa.DaisyFarmProj* project);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void DaisyFarmProjFree(LorlalorWa.DaisyFarmProj* project);
+    internal static unsafe partial void DaisyFarmProjFree(LorlalorWa.DaisyFarmProj* project);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe LorlalorWa.DaisyFarmProj.ReadStatus DaisyFarmProjRead(LorlalorWa.DaisyFarmProj* project, sbyte* path);
+    internal static unsafe partial LorlalorWa.DaisyFarmProj.ReadStatus DaisyFarmProjRead(LorlalorWa.DaisyFarmProj* project, sbyte* path);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern unsafe bool DaisyFarmProjWrite(LorlalorWa.DaisyFarmProj* project, sbyte* path);
+    internal static unsafe partial bool DaisyFarmProjWrite(LorlalorWa.DaisyFarmProj* project, sbyte* path);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void DaisyFarmProjClear(LorlalorWa.DaisyFarmProj* project);
+    internal static unsafe partial void DaisyFarmProjClear(LorlalorWa.DaisyFarmProj* project);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void DaisyFarmProjSetTextBase(LorlalorWa.DaisyFarmProj* project, sbyte* text);
+    internal static unsafe partial void DaisyFarmProjSetTextBase(LorlalorWa.DaisyFarmProj* project, sbyte* text);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [return: MarshalAs(UnmanagedType.U1)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe bool DaisyFarmProjAddText(LorlalorWa.DaisyFarmProj* project, sbyte* text);
+    internal static unsafe partial bool DaisyFarmProjAddText(LorlalorWa.DaisyFarmProj* project, sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe bool DaisyFarmProjRemoveText(LorlalorWa.DaisyFarmProj* project, int index);
+    internal static unsafe partial bool DaisyFarmProjRemoveText(LorlalorWa.DaisyFarmProj* project, int index);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.JsonString* DaisyFarmProjTextAt(LorlalorWa.DaisyFarmProj* project, int index);
+    internal static unsafe partial CCC.JsonString* DaisyFarmProjTextAt(LorlalorWa.DaisyFarmProj* project, int index);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void DaisyFarmProjSetImageBase(LorlalorWa.DaisyFarmProj* project, sbyte* text);
+    internal static unsafe partial void DaisyFarmProjSetImageBase(LorlalorWa.DaisyFarmProj* project, sbyte* text);
 
     [return: MarshalAs(UnmanagedType.U1)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe bool DaisyFarmProjAddImage(LorlalorWa.DaisyFarmProj* project, sbyte* text);
+    internal static unsafe partial bool DaisyFarmProjAddImage(LorlalorWa.DaisyFarmProj* project, sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe bool DaisyFarmProjRemoveImage(LorlalorWa.DaisyFarmProj* project, int index);
+    internal static unsafe partial bool DaisyFarmProjRemoveImage(LorlalorWa.DaisyFarmProj* project, int index);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.JsonString* DaisyFarmProjImageAt(LorlalorWa.DaisyFarmProj* project, int index);
+    internal static unsafe partial CCC.JsonString* DaisyFarmProjImageAt(LorlalorWa.DaisyFarmProj* project, int index);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -437,7 +437,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe bool MetaTypeValidate(LorlalorWa.Daisy3MetaType type, sbyte* value);
+    internal static unsafe partial bool MetaTypeValidate(LorlalorWa.Daisy3MetaType type, sbyte* value);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -450,12 +450,12 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe int JsonValueGetOr(CCC.JsonValue* value, int fallback);
+    internal static unsafe partial int JsonValueGetOr(CCC.JsonValue* value, int fallback);
 
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe bool JsonValueGetOr(CCC.JsonValue* value, [MarshalAs(UnmanagedType.U1)] bool fallback);
+    internal static unsafe partial bool JsonValueGetOr(CCC.JsonValue* value, [MarshalAs(UnmanagedType.U1)] bool fallback);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -472,11 +472,11 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.aj* StringInit(CCC.aj* text, sbyte* chars, uint length);
+    internal static unsafe partial CCC.aj* StringInit(CCC.aj* text, sbyte* chars, uint length);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.aj* StringInit(CCC.aj* text, sbyte* chars);
+    internal static unsafe partial CCC.aj* StringInit(CCC.aj* text, sbyte* chars);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -484,7 +484,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void StringFree(CCC.aj* text);
+    internal static unsafe partial void StringFree(CCC.aj* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -492,7 +492,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void StringAssign(CCC.aj* text, sbyte* source);
+    internal static unsafe partial void StringAssign(CCC.aj* text, sbyte* source);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -504,19 +504,19 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.JsonArray* JsonArrayInit(CCC.JsonArray* array);
+    internal static unsafe partial CCC.JsonArray* JsonArrayInit(CCC.JsonArray* array);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.ct* WStringInit(CCC.ct* text);
+    internal static unsafe partial CCC.ct* WStringInit(CCC.ct* text);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void WStringFree(CCC.ct* text);
+    internal static unsafe partial void WStringFree(CCC.ct* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.JsonString* JsonStringInit(CCC.JsonString* value, sbyte* text);
+    internal static unsafe partial CCC.JsonString* JsonStringInit(CCC.JsonString* value, sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -525,7 +525,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe bool JsonStringEquals(CCC.JsonString* value, CCC.aj* text);
+    internal static unsafe partial bool JsonStringEquals(CCC.JsonString* value, CCC.aj* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -542,7 +542,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.JsonDict* JsonDictCopy(CCC.JsonDict* target, CCC.JsonDict* source);
+    internal static unsafe partial CCC.JsonDict* JsonDictCopy(CCC.JsonDict* target, CCC.JsonDict* source);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -550,7 +550,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void JsonDictSet(CCC.JsonDict* dict, sbyte* key, CCC.JsonValue* value);
+    internal static unsafe partial void JsonDictSet(CCC.JsonDict* dict, sbyte* key, CCC.JsonValue* value);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -634,11 +634,11 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void WStringAppend(CCC.ct* text, ushort ch);
+    internal static unsafe partial void WStringAppend(CCC.ct* text, ushort ch);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe ushort* WStringChars(CCC.ct* text);
+    internal static unsafe partial ushort* WStringChars(CCC.ct* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -1721,7 +1721,7 @@ internal partial class Module1
         EngineStartup();
         // The main thread is set to STA before any form is created, because Windows Forms dialogs
         // and the clipboard need a single-threaded apartment.
-        System.Threading.Thread.CurrentThread.ApartmentState = System.Threading.ApartmentState.STA;
+        if (System.Threading.Thread.CurrentThread.GetApartmentState() != System.Threading.ApartmentState.STA) System.Threading.Thread.CurrentThread.ApartmentState = System.Threading.ApartmentState.STA;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // 28 bytes is the AppController size. Its fields are read at byte offsets up to 24 (4, 20

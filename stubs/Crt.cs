@@ -1,0 +1,62 @@
+// Stand-in for the Windows C runtime that the original program linked: its types, the start-up
+// state fields that Module1 names, and the CRT start-up that calls Module1.main. The module
+// start-up functions are declared extern like Module1's own, since no job runs them.
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct _iobuf { internal IntPtr handle; }
+
+[StructLayout(LayoutKind.Sequential, Size = 16)]
+internal struct _GUID { }
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct _EXCEPTION_POINTERS { internal IntPtr ExceptionRecord; internal IntPtr ContextRecord; }
+
+internal enum __enative_startup_state { __uninitialized, __initializing, __initialized }
+
+internal partial class Module1
+{
+    internal static bool lp;
+    internal static bool lq;
+    internal static bool lr;
+    internal static int ls;
+    internal static bool ma;
+    internal static uint me;
+    internal static unsafe delegate*<void>* mf;
+    internal static unsafe delegate*<void>* mg;
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+    internal static __enative_startup_state __native_startup_state;
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern bool wm();
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern bool wn();
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern void wq();
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern unsafe void xe(b.LanguageSupport* support);
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern void xh();
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern void xq(object value);
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern object xr();
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern void xs();
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern void _exit_callback();
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    internal static extern void _app_exit_callback();
+}
+
+internal static class CrtStartup
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        return Module1.main(args);
+    }
+}
