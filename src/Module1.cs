@@ -329,7 +329,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void S2LexerSetOptions(LorlalorWa.S2Lexer* lexer, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3);
+    internal static unsafe partial void S2LexerSetOptions(LorlalorWa.S2Lexer* lexer, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -390,49 +390,49 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void S3LexerSetOptions(LorlalorWa.S3Lexer* lexer, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3);
+    internal static unsafe partial void S3LexerSetOptions(LorlalorWa.S3Lexer* lexer, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe LorlalorWa.Model* ModelInit(LorlalorWa.Model* model);
+    internal static unsafe partial LorlalorWa.Model* ModelInit(LorlalorWa.Model* model);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ModelFree(LorlalorWa.Model* model);
+    internal static unsafe partial void ModelFree(LorlalorWa.Model* model);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe LorlalorWa.SrcText* ModelLoadSource(LorlalorWa.Model* model, sbyte* path, CCC.CeId sourceEncoding, sbyte* name, CCC.CeId targetEncoding, CCC.NLConv newLine);
+    internal static unsafe partial LorlalorWa.SrcText* ModelLoadSource(LorlalorWa.Model* model, sbyte* path, CCC.CeId sourceEncoding, sbyte* name, CCC.CeId targetEncoding, CCC.NLConv newLine);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ModelSetSyntax(LorlalorWa.Model* model, LorlalorWa.SyntaxType syntax);
+    internal static unsafe partial void ModelSetSyntax(LorlalorWa.Model* model, LorlalorWa.SyntaxType syntax);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ModelSetGenerator(LorlalorWa.Model* model, LorlalorWa.GeneratorType generator);
+    internal static unsafe partial void ModelSetGenerator(LorlalorWa.Model* model, LorlalorWa.GeneratorType generator);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ModelReset(LorlalorWa.Model* model);
-
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern unsafe bool ModelGenerate(LorlalorWa.Model* model, LorlalorWa.Log* log);
-
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void ModelSetOutputPath(LorlalorWa.Model* model, sbyte* path);
-
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void ModelSetImagePath(LorlalorWa.Model* model, sbyte* path);
+    internal static unsafe partial void ModelReset(LorlalorWa.Model* model);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern unsafe bool ModelSetMetadata(LorlalorWa.Model* model, CCC.JsonValue* metadata);
+    internal static unsafe partial bool ModelGenerate(LorlalorWa.Model* model, LorlalorWa.Log* log);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal static unsafe partial void ModelSetOutputPath(LorlalorWa.Model* model, sbyte* path);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    internal static unsafe partial void ModelSetImagePath(LorlalorWa.Model* model, sbyte* path);
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe partial bool ModelSetMetadata(LorlalorWa.Model* model, CCC.JsonValue* metadata);
 
     [return: MarshalAs(UnmanagedType.U1)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -441,7 +441,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void S4LexerSetOptions(LorlalorWa.S4Lexer* lexer, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3);
+    internal static unsafe partial void S4LexerSetOptions(LorlalorWa.S4Lexer* lexer, [MarshalAs(UnmanagedType.U1)] bool option1, [MarshalAs(UnmanagedType.U1)] bool option2, [MarshalAs(UnmanagedType.U1)] bool option3);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -529,16 +529,16 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe sbyte* EncodingName(CCC.CeId encoding);
+    internal static unsafe partial sbyte* EncodingName(CCC.CeId encoding);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern unsafe bool ConvertEncoding(CCC.CeId sourceEncoding, CCC.CeId targetEncoding, CCC.aj* source, CCC.aj* target);
+    internal static unsafe partial bool ConvertEncoding(CCC.CeId sourceEncoding, CCC.CeId targetEncoding, CCC.aj* source, CCC.aj* target);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.CeId DetectEncoding(CCC.CeId fallback, _iobuf* stream);
+    internal static unsafe partial CCC.CeId DetectEncoding(CCC.CeId fallback, _iobuf* stream);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -568,19 +568,19 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe LorlalorWa.Log* LogInit(LorlalorWa.Log* log, uint level, CCC.OFlow* output, CCC.CeId encoding, CCC.Spooler* spooler, CCC.CompositIFilter* filter, CCC.da* sink);
+    internal static unsafe partial LorlalorWa.Log* LogInit(LorlalorWa.Log* log, uint level, CCC.OFlow* output, CCC.CeId encoding, CCC.Spooler* spooler, CCC.CompositIFilter* filter, CCC.da* sink);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void LogFree(LorlalorWa.Log* log);
+    internal static unsafe partial void LogFree(LorlalorWa.Log* log);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.dm* FileOutputInit(CCC.dm* output, CCC.ct* path);
+    internal static unsafe partial CCC.dm* FileOutputInit(CCC.dm* output, CCC.ct* path);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.Spooler* SpoolerInit(CCC.Spooler* spooler, CCC.IOType inputType, CCC.IOType outputType, CCC.OFlow* output);
+    internal static unsafe partial CCC.Spooler* SpoolerInit(CCC.Spooler* spooler, CCC.IOType inputType, CCC.IOType outputType, CCC.OFlow* output);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -612,11 +612,11 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern CCC.IOType IOTypeOf(CCC.CeId encoding);
+    internal static partial CCC.IOType IOTypeOf(CCC.CeId encoding);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.CompositIFilter* CreateConvertFilter(CCC.CeId sourceEncoding, CCC.CeId targetEncoding);
+    internal static unsafe partial CCC.CompositIFilter* CreateConvertFilter(CCC.CeId sourceEncoding, CCC.CeId targetEncoding);
 
     [DllImport("MSVCR100.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
