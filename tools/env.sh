@@ -9,6 +9,7 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1; then
     Xvfb "$DISPLAY" -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 &
+    xvfb_pid=$!
     sleep 1
   fi
 fi

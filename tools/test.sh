@@ -6,6 +6,7 @@ here=$(cd "$(dirname "$0")/.." && pwd)
 "$here/tools/setup.sh"
 dotnet build "$here/tests/DaisyFarm.Tests/DaisyFarm.Tests.csproj" -nologo -v q
 . "$here/tools/env.sh"
+trap '[ -n "${xvfb_pid:-}" ] && kill "$xvfb_pid"' EXIT
 # The registry of Mono lives under HOME: the tests get one of their own.
 export HOME=$(mktemp -d)
 "$mono32/usr/bin/mono-sgen" "$here/.tools/xunit.runner.console.2.9.3/tools/net472/xunit.console.exe" \

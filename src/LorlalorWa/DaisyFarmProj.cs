@@ -30,7 +30,7 @@ internal partial class Module1
             CCC.JsonValue* member = JsonDictGet(document, name);
             if (member == null)
             {
-                member = NewJsonValue(kind);
+                member = index < 2 ? (CCC.JsonValue*)JsonArrayInit((CCC.JsonArray*)@new(20u)) : (CCC.JsonValue*)JsonDictInit((CCC.JsonDict*)@new(20u));
                 JsonDictSet(document, name, member);
             }
             delete((void*)name);
