@@ -8,7 +8,7 @@ case "$arch" in
   arm64) a32=armhf ;;
   *) a32=$arch ;;
 esac
-if [ "$arch" = arm64 ] && ! grep -qw 'aarch32\|half\|thumb' /proc/cpuinfo; then
+if ! setarch linux32 true 2>/dev/null; then
   echo "this CPU runs no 32-bit code: the 32-bit Mono cannot run here"
   exit 3
 fi

@@ -115,6 +115,10 @@ internal partial class Module1
         {
             return true;
         }
+        if (GetProjectView(proj) != null)
+        {
+            GetProjectView(proj).endMetadataEdit();
+        }
         CCC.JsonDict* settings = ProjSettings(ProjProject(proj));
         JsonDictSetNamed(settings, "spanTen", JsonScalarInit(NewJsonValue(0), 0, GetSpanTen(proj) ? 1 : 0));
         JsonDictSetNamed(settings, "spanPeriod", JsonScalarInit(NewJsonValue(0), 0, GetSpanPeriod(proj) ? 1 : 0));
