@@ -118,24 +118,23 @@ namespace DaisyFarm.Tests
             {
                 Ui.CloseAll();
                 ProjController* first = Open(HandWritten);
-                string firstPath = Module1.GetProjectFilePath(first);
+                ProjectView firstView = Module1.GetProjectView(first);
                 ProjController* second = Open(HandWritten);
-                ProjectView secondView = Module1.GetProjectView(second);
+                string secondPath = Module1.GetProjectFilePath(second);
                 Ui.Answer("Cancel");
                 Assert.False(Module1.CloseProject(Ui.App, false));
                 Assert.Equal(2, Ui.MainForm.MdiChildren.Length);
-                // The window's close box goes through ProjRequestClose.
+                // The close box of the window behind goes through ProjRequestClose for its own project.
                 Ui.Answer("No");
-                secondView.Close();
-                Assert.True(secondView.IsDisposed);
-                Assert.True(secondView.getProjController() == null);
-                Assert.Single(Ui.MainForm.MdiChildren);
-                Module1.GetActiveProjectView(Ui.App).Activate();
-                Module1.SetSpanPeriod(Module1.GetActiveProjController(Ui.App), true);
+                firstView.Close();
+                Assert.True(firstView.IsDisposed);
+                Assert.True(firstView.getProjController() == null);
+                Assert.True(Module1.GetActiveProjController(Ui.App) == second);
+                Module1.SetSpanPeriod(second, true);
                 Ui.Answer("Yes");
                 Assert.True(Module1.CloseProject(Ui.App, false));
                 Assert.Empty(Ui.MainForm.MdiChildren);
-                Assert.Contains("\"spanPeriod\": true", File.ReadAllText(firstPath));
+                Assert.Contains("\"spanPeriod\": true", File.ReadAllText(secondPath));
             });
         }
 
