@@ -22,7 +22,7 @@ if [ ! -f "$stamp" ]; then
     libpango-1.0-0 libpangocairo-1.0-0"
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends \
     mono-runtime mono-devel libmono-system-windows-forms4.0-cil libmono-i18n-cjk4.0-cil \
-    libmono-system-xml-linq4.0-cil xvfb xauth x11-utils fonts-noto-cjk xdotool imagemagick python3 \
+    libmono-system-xml-linq4.0-cil xvfb xauth x11-utils fonts-noto-cjk python3 \
     $(for l in $libs; do echo "$l:$a32"; done)
   # apt cannot install 32-bit mono itself: unpack its packages into one folder
   rm -rf "$mono32" && mkdir -p "$mono32"
