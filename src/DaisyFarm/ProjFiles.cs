@@ -89,30 +89,31 @@ internal partial class Module1
         return ProjOpenFile(proj, ProjEntryPath(proj, entry), null, "画像ファイルが開けません。");
     }
 
+    // Removes the selected text (image false) or image entry; the file stays on disk.
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool ProjRemoveEntry(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status, [MarshalAs(UnmanagedType.U1)] bool image)
+    {
+        DaisyFarm.ProjectView view = GetProjectView(proj);
+        int index = image ? view.selectedImageIndex() : view.selectedTextIndex();
+        if (get_menu_status)
+        {
+            return (image ? DaisyFarmProjImageAt(ProjProject(proj), index) : DaisyFarmProjTextAt(ProjProject(proj), index)) != null;
+        }
+        bool removed = image ? DaisyFarmProjRemoveImage(ProjProject(proj), index) : DaisyFarmProjRemoveText(ProjProject(proj), index);
+        view.refreshLists();
+        return removed;
+    }
+
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool rv(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        int index = GetProjectView(proj).selectedTextIndex();
-        if (get_menu_status)
-        {
-            return DaisyFarmProjTextAt(ProjProject(proj), index) != null;
-        }
-        bool removed = DaisyFarmProjRemoveText(ProjProject(proj), index);
-        GetProjectView(proj).refreshLists();
-        return removed;
+        return ProjRemoveEntry(proj, get_menu_status, false);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool rz(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        int index = GetProjectView(proj).selectedImageIndex();
-        if (get_menu_status)
-        {
-            return DaisyFarmProjImageAt(ProjProject(proj), index) != null;
-        }
-        bool removed = DaisyFarmProjRemoveImage(ProjProject(proj), index);
-        GetProjectView(proj).refreshLists();
-        return removed;
+        return ProjRemoveEntry(proj, get_menu_status, true);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
