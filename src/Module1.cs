@@ -2990,10 +2990,10 @@ internal partial class Module1
                         }
                         catch (OutOfMemoryException)
                         {
-                            // If the large growth fails, a second attempt adds only 8 bytes while
-                            // the count grows by 4 slots. The count then runs ahead of the real
-                            // buffer size.
-                            IntPtr fallbackSize = new IntPtr(*(int*)__pexit_list_size * 4 + 8);
+                            // If the large growth fails, a second attempt adds only 4 slots
+                            // (16 bytes) while the count grows by the same 4 slots, so the count
+                            // keeps matching the real buffer size.
+                            IntPtr fallbackSize = new IntPtr(*(int*)__pexit_list_size * 4 + 16);
                             IntPtr oldBuffer = new IntPtr(begin);
                             fallbackBuffer = Marshal.ReAllocHGlobal(oldBuffer, fallbackSize);
                             // The end pointer is moved by the same offset the block moved, which
