@@ -244,7 +244,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial CCC.aj* JsonValueGetString(CCC.JsonValue* value);
+    internal static unsafe partial CCC.String* JsonValueGetString(CCC.JsonValue* value);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -260,7 +260,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe partial sbyte* StringChars(CCC.aj* text);
+    internal static unsafe partial sbyte* StringChars(CCC.String* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -301,7 +301,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.JsonValue* JsonDictGet(CCC.JsonDict* dict, CCC.aj* key);
+    internal static extern unsafe CCC.JsonValue* JsonDictGet(CCC.JsonDict* dict, CCC.String* key);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -472,35 +472,35 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial CCC.aj* StringInit(CCC.aj* text, sbyte* chars, uint length);
+    internal static unsafe partial CCC.String* StringInit(CCC.String* text, sbyte* chars, uint length);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial CCC.aj* StringInit(CCC.aj* text, sbyte* chars);
+    internal static unsafe partial CCC.String* StringInit(CCC.String* text, sbyte* chars);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.aj* StringInit(CCC.aj* text);
+    internal static extern unsafe CCC.String* StringInit(CCC.String* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe partial void StringFree(CCC.aj* text);
+    internal static unsafe partial void StringFree(CCC.String* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void StringAssign(CCC.aj* text, CCC.cs* source);
+    internal static extern unsafe void StringAssign(CCC.String* text, CCC.CString* source);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe partial void StringAssign(CCC.aj* text, sbyte* source);
+    internal static unsafe partial void StringAssign(CCC.String* text, sbyte* source);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe uint CStringLength(CCC.cs* text);
+    internal static extern unsafe uint CStringLength(CCC.CString* text);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int CStringCompare(CCC.cs* text, sbyte* other);
+    internal static extern unsafe int CStringCompare(CCC.CString* text, sbyte* other);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -508,11 +508,11 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe partial CCC.ct* WStringInit(CCC.ct* text);
+    internal static unsafe partial CCC.WString* WStringInit(CCC.WString* text);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial void WStringFree(CCC.ct* text);
+    internal static unsafe partial void WStringFree(CCC.WString* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -520,12 +520,12 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.JsonString* JsonStringInit(CCC.JsonString* value, CCC.aj* text);
+    internal static extern unsafe CCC.JsonString* JsonStringInit(CCC.JsonString* value, CCC.String* text);
 
     [return: MarshalAs(UnmanagedType.U1)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe partial bool JsonStringEquals(CCC.JsonString* value, CCC.aj* text);
+    internal static unsafe partial bool JsonStringEquals(CCC.JsonString* value, CCC.String* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -534,7 +534,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe partial bool ConvertEncoding(CCC.CeId sourceEncoding, CCC.CeId targetEncoding, CCC.aj* source, CCC.aj* target);
+    internal static unsafe partial bool ConvertEncoding(CCC.CeId sourceEncoding, CCC.CeId targetEncoding, CCC.String* source, CCC.String* target);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -546,7 +546,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void JsonDictSet(CCC.JsonDict* dict, CCC.aj* key, CCC.JsonValue* value);
+    internal static extern unsafe void JsonDictSet(CCC.JsonDict* dict, CCC.String* key, CCC.JsonValue* value);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -554,7 +554,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe uint ArrayLength(CCC.cu* array);
+    internal static extern unsafe uint ArrayLength(CCC.Array* array);
 
     [DllImport("MSVCR100.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [SuppressUnmanagedCodeSecurity]
@@ -568,7 +568,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial LorlalorWa.Log* LogInit(LorlalorWa.Log* log, uint level, CCC.OFlow* output, CCC.CeId encoding, CCC.Spooler* spooler, CCC.CompositIFilter* filter, CCC.da* sink);
+    internal static unsafe partial LorlalorWa.Log* LogInit(LorlalorWa.Log* log, uint level, CCC.OFlow* output, CCC.CeId encoding, CCC.Spooler* spooler, CCC.CompositIFilter* filter, CCC.LogSink* sink);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -576,7 +576,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe partial CCC.dm* FileOutputInit(CCC.dm* output, CCC.ct* path);
+    internal static unsafe partial CCC.FileOutput* FileOutputInit(CCC.FileOutput* output, CCC.WString* path);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -584,11 +584,11 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.dn* EncoderInit(CCC.dn* encoder, CCC.IOType type, CCC.OFlow* output);
+    internal static extern unsafe CCC.Encoder* EncoderInit(CCC.Encoder* encoder, CCC.IOType type, CCC.OFlow* output);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void EncoderFree(CCC.dn* encoder);
+    internal static extern unsafe void EncoderFree(CCC.Encoder* encoder);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -596,11 +596,11 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.dp* LockGuardInit(CCC.dp* guard);
+    internal static extern unsafe CCC.LockGuard* LockGuardInit(CCC.LockGuard* guard);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void LockGuardFree(CCC.dp* guard);
+    internal static extern unsafe void LockGuardFree(CCC.LockGuard* guard);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -630,35 +630,35 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.ed* Utf32StringInit(CCC.ed* text);
+    internal static extern unsafe CCC.Utf32String* Utf32StringInit(CCC.Utf32String* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe partial void WStringAppend(CCC.ct* text, ushort ch);
+    internal static unsafe partial void WStringAppend(CCC.WString* text, ushort ch);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe partial ushort* WStringChars(CCC.ct* text);
+    internal static unsafe partial ushort* WStringChars(CCC.WString* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.ee* WStringReaderInit(CCC.ee* reader, CCC.ct* text);
+    internal static extern unsafe CCC.WStringReader* WStringReaderInit(CCC.WStringReader* reader, CCC.WString* text);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe CCC.eg* Utf32ReaderInit(CCC.eg* reader, CCC.ed* text);
+    internal static extern unsafe CCC.Utf32Reader* Utf32ReaderInit(CCC.Utf32Reader* reader, CCC.Utf32String* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.eh* StringReaderInit(CCC.eh* reader, CCC.aj* text);
+    internal static extern unsafe CCC.StringReader* StringReaderInit(CCC.StringReader* reader, CCC.String* text);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.UnivString* UnivStringInit(CCC.UnivString* text, CCC.CeId encoding, CCC.ed* source);
+    internal static extern unsafe CCC.UnivString* UnivStringInit(CCC.UnivString* text, CCC.CeId encoding, CCC.Utf32String* source);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.UnivString* UnivStringInit(CCC.UnivString* text, CCC.CeId encoding, CCC.aj* source);
+    internal static extern unsafe CCC.UnivString* UnivStringInit(CCC.UnivString* text, CCC.CeId encoding, CCC.String* source);
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -666,7 +666,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe CCC.ct* UnivStringToWString(CCC.UnivString* text, CCC.CeId encoding);
+    internal static extern unsafe CCC.WString* UnivStringToWString(CCC.UnivString* text, CCC.CeId encoding);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -1483,176 +1483,176 @@ internal partial class Module1
     /// offset must match the native layout.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListIsEmpty(CCC.aa* list)
+    internal static unsafe bool ProjListIsEmpty(CCC.ProjList* list)
     {
         return ListIsEmpty((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe uint ProjListCount(CCC.aa* list)
+    internal static unsafe uint ProjListCount(CCC.ProjList* list)
     {
         return ListCount((CCC.InnerLinkList*)((nint)list + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListAdd(CCC.aa* list, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListAdd(CCC.ProjList* list, DaisyFarm.ProjController* element)
     {
         ListAppend((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
         return true;
     }
 
-    internal static unsafe void ProjListClear(CCC.aa* list)
+    internal static unsafe void ProjListClear(CCC.ProjList* list)
     {
         ListClear((CCC.InnerLinkList*)((nint)list + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListContains(CCC.aa* list, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListContains(CCC.ProjList* list, DaisyFarm.ProjController* element)
     {
         return ListContains((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjListAt(CCC.aa* list, uint vec_pos)
+    internal static unsafe DaisyFarm.ProjController* ProjListAt(CCC.ProjList* list, uint vec_pos)
     {
         return (DaisyFarm.ProjController*)ListAt((CCC.InnerLinkList*)((nint)list + 4), vec_pos);
     }
 
-    internal static unsafe uint ProjListIndexOf(CCC.aa* list, DaisyFarm.ProjController* element)
+    internal static unsafe uint ProjListIndexOf(CCC.ProjList* list, DaisyFarm.ProjController* element)
     {
         return ListIndexOf((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjListNext(CCC.aa* list, DaisyFarm.ProjController* element)
+    internal static unsafe DaisyFarm.ProjController* ProjListNext(CCC.ProjList* list, DaisyFarm.ProjController* element)
     {
         return (DaisyFarm.ProjController*)ListNext((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjListPrevious(CCC.aa* list, DaisyFarm.ProjController* element)
+    internal static unsafe DaisyFarm.ProjController* ProjListPrevious(CCC.ProjList* list, DaisyFarm.ProjController* element)
     {
         return (DaisyFarm.ProjController*)ListPrevious((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjListFirst(CCC.aa* list)
+    internal static unsafe DaisyFarm.ProjController* ProjListFirst(CCC.ProjList* list)
     {
         return (DaisyFarm.ProjController*)ListFirst((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjListLast(CCC.aa* list)
+    internal static unsafe DaisyFarm.ProjController* ProjListLast(CCC.ProjList* list)
     {
         return (DaisyFarm.ProjController*)ListLast((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe void ProjListPrepend(CCC.aa* list, DaisyFarm.ProjController* element)
+    internal static unsafe void ProjListPrepend(CCC.ProjList* list, DaisyFarm.ProjController* element)
     {
         ListPrepend((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjListRemoveFirst(CCC.aa* list)
+    internal static unsafe DaisyFarm.ProjController* ProjListRemoveFirst(CCC.ProjList* list)
     {
         return (DaisyFarm.ProjController*)ListRemoveFirst((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe void ProjListAppend(CCC.aa* list, DaisyFarm.ProjController* element)
+    internal static unsafe void ProjListAppend(CCC.ProjList* list, DaisyFarm.ProjController* element)
     {
         ListAppend((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjListRemoveLast(CCC.aa* list)
+    internal static unsafe DaisyFarm.ProjController* ProjListRemoveLast(CCC.ProjList* list)
     {
         return (DaisyFarm.ProjController*)ListRemoveLast((CCC.InnerLinkList*)((nint)list + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListInsertBefore(CCC.aa* list, uint pos, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListInsertBefore(CCC.ProjList* list, uint pos, DaisyFarm.ProjController* element)
     {
         return ListInsertBefore((CCC.InnerLinkList*)((nint)list + 4), pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListInsertBefore(CCC.aa* list, DaisyFarm.ProjController* pos, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListInsertBefore(CCC.ProjList* list, DaisyFarm.ProjController* pos, DaisyFarm.ProjController* element)
     {
         return ListInsertBefore((CCC.InnerLinkList*)((nint)list + 4), (void*)pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListInsertAfter(CCC.aa* list, uint pos, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListInsertAfter(CCC.ProjList* list, uint pos, DaisyFarm.ProjController* element)
     {
         return ListInsertAfter((CCC.InnerLinkList*)((nint)list + 4), pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListInsertAfter(CCC.aa* list, DaisyFarm.ProjController* pos, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListInsertAfter(CCC.ProjList* list, DaisyFarm.ProjController* pos, DaisyFarm.ProjController* element)
     {
         return ListInsertAfter((CCC.InnerLinkList*)((nint)list + 4), (void*)pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListRemove(CCC.aa* list, DaisyFarm.ProjController* pos)
+    internal static unsafe bool ProjListRemove(CCC.ProjList* list, DaisyFarm.ProjController* pos)
     {
         return ListRemove((CCC.InnerLinkList*)((nint)list + 4), (void*)pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListRemove(CCC.aa* list, uint pos)
+    internal static unsafe bool ProjListRemove(CCC.ProjList* list, uint pos)
     {
         return ListRemove((CCC.InnerLinkList*)((nint)list + 4), pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListReplace(CCC.aa* list, uint pos, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListReplace(CCC.ProjList* list, uint pos, DaisyFarm.ProjController* element)
     {
         return ListReplace((CCC.InnerLinkList*)((nint)list + 4), pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListReplace(CCC.aa* list, DaisyFarm.ProjController* pos, DaisyFarm.ProjController* element)
+    internal static unsafe bool ProjListReplace(CCC.ProjList* list, DaisyFarm.ProjController* pos, DaisyFarm.ProjController* element)
     {
         return ListReplace((CCC.InnerLinkList*)((nint)list + 4), (void*)pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListSwap(CCC.aa* list, DaisyFarm.ProjController* i1, DaisyFarm.ProjController* i2)
+    internal static unsafe bool ProjListSwap(CCC.ProjList* list, DaisyFarm.ProjController* i1, DaisyFarm.ProjController* i2)
     {
         return ListSwap((CCC.InnerLinkList*)((nint)list + 4), (void*)i1, (void*)i2);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListSwap(CCC.aa* list, uint n1, uint n2)
+    internal static unsafe bool ProjListSwap(CCC.ProjList* list, uint n1, uint n2)
     {
         return ListSwap((CCC.InnerLinkList*)((nint)list + 4), n1, n2);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListMoveToFront(CCC.aa* list, uint pos)
+    internal static unsafe bool ProjListMoveToFront(CCC.ProjList* list, uint pos)
     {
         return ListMoveToFront((CCC.InnerLinkList*)((nint)list + 4), pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListMoveToFront(CCC.aa* list, DaisyFarm.ProjController* pos)
+    internal static unsafe bool ProjListMoveToFront(CCC.ProjList* list, DaisyFarm.ProjController* pos)
     {
         return ListMoveToFront((CCC.InnerLinkList*)((nint)list + 4), (void*)pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListMoveToBack(CCC.aa* list, uint pos)
+    internal static unsafe bool ProjListMoveToBack(CCC.ProjList* list, uint pos)
     {
         return ListMoveToBack((CCC.InnerLinkList*)((nint)list + 4), pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListMoveToBack(CCC.aa* list, DaisyFarm.ProjController* pos)
+    internal static unsafe bool ProjListMoveToBack(CCC.ProjList* list, DaisyFarm.ProjController* pos)
     {
         return ListMoveToBack((CCC.InnerLinkList*)((nint)list + 4), (void*)pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListMove(CCC.aa* list, uint pos1, uint pos2)
+    internal static unsafe bool ProjListMove(CCC.ProjList* list, uint pos1, uint pos2)
     {
         return ListMove((CCC.InnerLinkList*)((nint)list + 4), pos1, pos2);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjListMove(CCC.aa* list, DaisyFarm.ProjController* pos1, DaisyFarm.ProjController* pos2)
+    internal static unsafe bool ProjListMove(CCC.ProjList* list, DaisyFarm.ProjController* pos1, DaisyFarm.ProjController* pos2)
     {
         return ListMove((CCC.InnerLinkList*)((nint)list + 4), (void*)pos1, (void*)pos2);
     }
@@ -1675,38 +1675,38 @@ internal partial class Module1
         return (DaisyFarm.ProjectView)handle.Target;
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjIterFirst(CCC.an* iterator)
+    internal static unsafe DaisyFarm.ProjController* ProjIterFirst(CCC.ProjListIterator* iterator)
     {
         return (DaisyFarm.ProjController*)IteratorFirst((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjIterNext(CCC.an* iterator)
+    internal static unsafe DaisyFarm.ProjController* ProjIterNext(CCC.ProjListIterator* iterator)
     {
         return (DaisyFarm.ProjController*)IteratorNext((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjIterPrevious(CCC.an* iterator)
+    internal static unsafe DaisyFarm.ProjController* ProjIterPrevious(CCC.ProjListIterator* iterator)
     {
         return (DaisyFarm.ProjController*)IteratorPrevious((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjIterLast(CCC.an* iterator)
+    internal static unsafe DaisyFarm.ProjController* ProjIterLast(CCC.ProjListIterator* iterator)
     {
         return (DaisyFarm.ProjController*)IteratorLast((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe DaisyFarm.ProjController* ProjIterCurrent(CCC.an* iterator)
+    internal static unsafe DaisyFarm.ProjController* ProjIterCurrent(CCC.ProjListIterator* iterator)
     {
         return (DaisyFarm.ProjController*)IteratorCurrent((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ProjIterAtEnd(CCC.an* iterator)
+    internal static unsafe bool ProjIterAtEnd(CCC.ProjListIterator* iterator)
     {
         return IteratorAtEnd((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe uint ProjIterIndex(CCC.an* iterator)
+    internal static unsafe uint ProjIterIndex(CCC.ProjListIterator* iterator)
     {
         return IteratorIndex((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
@@ -1778,10 +1778,10 @@ internal partial class Module1
         return NativeStrchr(_Str, _Ch);
     }
 
-    internal static unsafe CCC.aj* JsonStringValue(CCC.JsonString* value)
+    internal static unsafe CCC.String* JsonStringValue(CCC.JsonString* value)
     {
         // The string payload pointer is at offset 8 of the value.
-        return *(CCC.aj**)((nint)value + 8);
+        return *(CCC.String**)((nint)value + 8);
     }
 
     internal static unsafe LorlalorWa.Syntax* ModelSyntax(LorlalorWa.Model* model)
@@ -2015,217 +2015,217 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListIsEmpty(CCC.ck* list)
+    internal static unsafe bool StrListIsEmpty(CCC.StrList* list)
     {
         return ListIsEmpty((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe uint StrListCount(CCC.ck* list)
+    internal static unsafe uint StrListCount(CCC.StrList* list)
     {
         return ListCount((CCC.InnerLinkList*)((nint)list + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListAdd(CCC.ck* list, CCC.aj* element)
+    internal static unsafe bool StrListAdd(CCC.StrList* list, CCC.String* element)
     {
         ListAppend((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
         return true;
     }
 
-    internal static unsafe void StrListClear(CCC.ck* list)
+    internal static unsafe void StrListClear(CCC.StrList* list)
     {
         ListClear((CCC.InnerLinkList*)((nint)list + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListContains(CCC.ck* list, CCC.aj* element)
+    internal static unsafe bool StrListContains(CCC.StrList* list, CCC.String* element)
     {
         return ListContains((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe CCC.aj* StrListAt(CCC.ck* list, uint vec_pos)
+    internal static unsafe CCC.String* StrListAt(CCC.StrList* list, uint vec_pos)
     {
-        return (CCC.aj*)ListAt((CCC.InnerLinkList*)((nint)list + 4), vec_pos);
+        return (CCC.String*)ListAt((CCC.InnerLinkList*)((nint)list + 4), vec_pos);
     }
 
-    internal static unsafe uint StrListIndexOf(CCC.ck* list, CCC.aj* element)
+    internal static unsafe uint StrListIndexOf(CCC.StrList* list, CCC.String* element)
     {
         return ListIndexOf((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe CCC.aj* StrListNext(CCC.ck* list, CCC.aj* element)
+    internal static unsafe CCC.String* StrListNext(CCC.StrList* list, CCC.String* element)
     {
-        return (CCC.aj*)ListNext((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
+        return (CCC.String*)ListNext((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe CCC.aj* StrListPrevious(CCC.ck* list, CCC.aj* element)
+    internal static unsafe CCC.String* StrListPrevious(CCC.StrList* list, CCC.String* element)
     {
-        return (CCC.aj*)ListPrevious((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
+        return (CCC.String*)ListPrevious((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe CCC.aj* StrListFirst(CCC.ck* list)
+    internal static unsafe CCC.String* StrListFirst(CCC.StrList* list)
     {
-        return (CCC.aj*)ListFirst((CCC.InnerLinkList*)((nint)list + 4));
+        return (CCC.String*)ListFirst((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe CCC.aj* StrListLast(CCC.ck* list)
+    internal static unsafe CCC.String* StrListLast(CCC.StrList* list)
     {
-        return (CCC.aj*)ListLast((CCC.InnerLinkList*)((nint)list + 4));
+        return (CCC.String*)ListLast((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe void StrListPrepend(CCC.ck* list, CCC.aj* element)
+    internal static unsafe void StrListPrepend(CCC.StrList* list, CCC.String* element)
     {
         ListPrepend((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe CCC.aj* StrListRemoveFirst(CCC.ck* list)
+    internal static unsafe CCC.String* StrListRemoveFirst(CCC.StrList* list)
     {
-        return (CCC.aj*)ListRemoveFirst((CCC.InnerLinkList*)((nint)list + 4));
+        return (CCC.String*)ListRemoveFirst((CCC.InnerLinkList*)((nint)list + 4));
     }
 
-    internal static unsafe void StrListAppend(CCC.ck* list, CCC.aj* element)
+    internal static unsafe void StrListAppend(CCC.StrList* list, CCC.String* element)
     {
         ListAppend((CCC.InnerLinkList*)((nint)list + 4), (void*)element);
     }
 
-    internal static unsafe CCC.aj* StrListRemoveLast(CCC.ck* list)
+    internal static unsafe CCC.String* StrListRemoveLast(CCC.StrList* list)
     {
-        return (CCC.aj*)ListRemoveLast((CCC.InnerLinkList*)((nint)list + 4));
+        return (CCC.String*)ListRemoveLast((CCC.InnerLinkList*)((nint)list + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListInsertBefore(CCC.ck* list, uint pos, CCC.aj* element)
+    internal static unsafe bool StrListInsertBefore(CCC.StrList* list, uint pos, CCC.String* element)
     {
         return ListInsertBefore((CCC.InnerLinkList*)((nint)list + 4), pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListInsertBefore(CCC.ck* list, CCC.aj* pos, CCC.aj* element)
+    internal static unsafe bool StrListInsertBefore(CCC.StrList* list, CCC.String* pos, CCC.String* element)
     {
         return ListInsertBefore((CCC.InnerLinkList*)((nint)list + 4), (void*)pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListInsertAfter(CCC.ck* list, uint pos, CCC.aj* element)
+    internal static unsafe bool StrListInsertAfter(CCC.StrList* list, uint pos, CCC.String* element)
     {
         return ListInsertAfter((CCC.InnerLinkList*)((nint)list + 4), pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListInsertAfter(CCC.ck* list, CCC.aj* pos, CCC.aj* element)
+    internal static unsafe bool StrListInsertAfter(CCC.StrList* list, CCC.String* pos, CCC.String* element)
     {
         return ListInsertAfter((CCC.InnerLinkList*)((nint)list + 4), (void*)pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListRemove(CCC.ck* list, CCC.aj* pos)
+    internal static unsafe bool StrListRemove(CCC.StrList* list, CCC.String* pos)
     {
         return ListRemove((CCC.InnerLinkList*)((nint)list + 4), (void*)pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListRemove(CCC.ck* list, uint pos)
+    internal static unsafe bool StrListRemove(CCC.StrList* list, uint pos)
     {
         return ListRemove((CCC.InnerLinkList*)((nint)list + 4), pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListReplace(CCC.ck* list, uint pos, CCC.aj* element)
+    internal static unsafe bool StrListReplace(CCC.StrList* list, uint pos, CCC.String* element)
     {
         return ListReplace((CCC.InnerLinkList*)((nint)list + 4), pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListReplace(CCC.ck* list, CCC.aj* pos, CCC.aj* element)
+    internal static unsafe bool StrListReplace(CCC.StrList* list, CCC.String* pos, CCC.String* element)
     {
         return ListReplace((CCC.InnerLinkList*)((nint)list + 4), (void*)pos, (void*)element);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListSwap(CCC.ck* list, CCC.aj* i1, CCC.aj* i2)
+    internal static unsafe bool StrListSwap(CCC.StrList* list, CCC.String* i1, CCC.String* i2)
     {
         return ListSwap((CCC.InnerLinkList*)((nint)list + 4), (void*)i1, (void*)i2);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListSwap(CCC.ck* list, uint n1, uint n2)
+    internal static unsafe bool StrListSwap(CCC.StrList* list, uint n1, uint n2)
     {
         return ListSwap((CCC.InnerLinkList*)((nint)list + 4), n1, n2);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListMoveToFront(CCC.ck* list, uint pos)
+    internal static unsafe bool StrListMoveToFront(CCC.StrList* list, uint pos)
     {
         return ListMoveToFront((CCC.InnerLinkList*)((nint)list + 4), pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListMoveToFront(CCC.ck* list, CCC.aj* pos)
+    internal static unsafe bool StrListMoveToFront(CCC.StrList* list, CCC.String* pos)
     {
         return ListMoveToFront((CCC.InnerLinkList*)((nint)list + 4), (void*)pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListMoveToBack(CCC.ck* list, uint pos)
+    internal static unsafe bool StrListMoveToBack(CCC.StrList* list, uint pos)
     {
         return ListMoveToBack((CCC.InnerLinkList*)((nint)list + 4), pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListMoveToBack(CCC.ck* list, CCC.aj* pos)
+    internal static unsafe bool StrListMoveToBack(CCC.StrList* list, CCC.String* pos)
     {
         return ListMoveToBack((CCC.InnerLinkList*)((nint)list + 4), (void*)pos);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListMove(CCC.ck* list, uint pos1, uint pos2)
+    internal static unsafe bool StrListMove(CCC.StrList* list, uint pos1, uint pos2)
     {
         return ListMove((CCC.InnerLinkList*)((nint)list + 4), pos1, pos2);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrListMove(CCC.ck* list, CCC.aj* pos1, CCC.aj* pos2)
+    internal static unsafe bool StrListMove(CCC.StrList* list, CCC.String* pos1, CCC.String* pos2)
     {
         return ListMove((CCC.InnerLinkList*)((nint)list + 4), (void*)pos1, (void*)pos2);
     }
 
-    internal static unsafe CCC.aj* StrIterFirst(CCC.cp* iterator)
+    internal static unsafe CCC.String* StrIterFirst(CCC.StrListIterator* iterator)
     {
-        return (CCC.aj*)IteratorFirst((CCC.InnerLinkIterator*)((nint)iterator + 4));
+        return (CCC.String*)IteratorFirst((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe CCC.aj* StrIterNext(CCC.cp* iterator)
+    internal static unsafe CCC.String* StrIterNext(CCC.StrListIterator* iterator)
     {
-        return (CCC.aj*)IteratorNext((CCC.InnerLinkIterator*)((nint)iterator + 4));
+        return (CCC.String*)IteratorNext((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe CCC.aj* StrIterPrevious(CCC.cp* iterator)
+    internal static unsafe CCC.String* StrIterPrevious(CCC.StrListIterator* iterator)
     {
-        return (CCC.aj*)IteratorPrevious((CCC.InnerLinkIterator*)((nint)iterator + 4));
+        return (CCC.String*)IteratorPrevious((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe CCC.aj* StrIterLast(CCC.cp* iterator)
+    internal static unsafe CCC.String* StrIterLast(CCC.StrListIterator* iterator)
     {
-        return (CCC.aj*)IteratorLast((CCC.InnerLinkIterator*)((nint)iterator + 4));
+        return (CCC.String*)IteratorLast((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe CCC.aj* StrIterCurrent(CCC.cp* iterator)
+    internal static unsafe CCC.String* StrIterCurrent(CCC.StrListIterator* iterator)
     {
-        return (CCC.aj*)IteratorCurrent((CCC.InnerLinkIterator*)((nint)iterator + 4));
+        return (CCC.String*)IteratorCurrent((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool StrIterAtEnd(CCC.cp* iterator)
+    internal static unsafe bool StrIterAtEnd(CCC.StrListIterator* iterator)
     {
         return IteratorAtEnd((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe uint StrIterIndex(CCC.cp* iterator)
+    internal static unsafe uint StrIterIndex(CCC.StrListIterator* iterator)
     {
         return IteratorIndex((CCC.InnerLinkIterator*)((nint)iterator + 4));
     }
 
-    internal static unsafe CCC.InnerLinkList* StrListInner(CCC.ck* list)
+    internal static unsafe CCC.InnerLinkList* StrListInner(CCC.StrList* list)
     {
         return (CCC.InnerLinkList*)((nint)list + 4);
     }
@@ -2239,18 +2239,18 @@ internal partial class Module1
     internal static unsafe void CreateLog(DaisyFarm.ProjController* proj)
     {
         LorlalorWa.Log* logMemory;
-        CCC.da* sinkMemory;
+        CCC.LogSink* sinkMemory;
         CCC.Spooler* spooler, spoolerMemory;
-        CCC.dm* output;
+        CCC.FileOutput* output;
         // Each block uses the same pattern. Raw memory is freed only if its initializer throws; a
         // null allocation yields a null stage that is still passed downstream.
-        CCC.dm* outputMemory = (CCC.dm*)@new(20u);
+        CCC.FileOutput* outputMemory = (CCC.FileOutput*)@new(20u);
         bool outputBuilt = false;
         try
         {
             if (outputMemory != null)
             {
-                output = FileOutputInit(outputMemory, *(CCC.ct**)((nint)proj + 28));
+                output = FileOutputInit(outputMemory, *(CCC.WString**)((nint)proj + 28));
                 outputBuilt = true;
             }
             else
@@ -2291,9 +2291,9 @@ internal partial class Module1
             }
         }
         LorlalorWa.Log* log;
-        CCC.da* sink;
+        CCC.LogSink* sink;
         CCC.CompositIFilter* filter = CreateConvertFilter(CCC.CeId.UTF8N, CCC.CeId.UTF8N);
-        sinkMemory = (CCC.da*)@new(76u);
+        sinkMemory = (CCC.LogSink*)@new(76u);
         bool sinkBuilt = false;
         try
         {
@@ -2409,12 +2409,12 @@ internal partial class Module1
         return buffer;
     }
 
-    internal static unsafe CCC.ct* ToWideString(string dotnet_str)
+    internal static unsafe CCC.WString* ToWideString(string dotnet_str)
     {
         int index;
-        CCC.ct* text; CCC.ct* memory;
+        CCC.WString* text; CCC.WString* memory;
         int length = dotnet_str.Length;
-        memory = (CCC.ct*)@new(28u);
+        memory = (CCC.WString*)@new(28u);
         bool constructed = false;
         try
         {
@@ -2453,7 +2453,7 @@ internal partial class Module1
     /// The native buffer must be zero-terminated; the managed string copies the chars up to that
     /// zero.
     /// </summary>
-    internal static unsafe string FromWideString(CCC.ct* utf16)
+    internal static unsafe string FromWideString(CCC.WString* utf16)
     {
         return new string((char*)WStringChars(utf16));
     }

@@ -14,7 +14,7 @@ internal partial class Module1
 
     internal static unsafe void FileOutputWrite(CCC.OFlow* flow, byte* data, uint count)
     {
-        using (FileStream file = new FileStream(FromWideString(*(CCC.ct**)((nint)flow + 4)), FileMode.Append))
+        using (FileStream file = new FileStream(FromWideString(*(CCC.WString**)((nint)flow + 4)), FileMode.Append))
         {
             byte[] bytes = new byte[count];
             System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)data, bytes, 0, (int)count);
@@ -23,10 +23,10 @@ internal partial class Module1
     }
 
     // A file output starts the file anew and appends what is written to it.
-    internal static unsafe partial CCC.dm* FileOutputInit(CCC.dm* output, CCC.ct* path)
+    internal static unsafe partial CCC.FileOutput* FileOutputInit(CCC.FileOutput* output, CCC.WString* path)
     {
         *(delegate*<CCC.OFlow*, byte*, uint, void>*)output = &FileOutputWrite;
-        *(CCC.ct**)((nint)output + 4) = path;
+        *(CCC.WString**)((nint)output + 4) = path;
         File.WriteAllBytes(FromWideString(path), new byte[0]);
         return output;
     }
@@ -75,21 +75,21 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe CCC.da* vi(CCC.da* sink, CCC.OFlow* output)
+    internal static unsafe CCC.LogSink* vi(CCC.LogSink* sink, CCC.OFlow* output)
     {
         *(delegate*<CCC.OFlow*, byte*, uint, void>*)sink = &SinkWrite;
         *(CCC.OFlow**)((nint)sink + 4) = output;
         return sink;
     }
 
-    internal static unsafe partial LorlalorWa.Log* LogInit(LorlalorWa.Log* log, uint level, CCC.OFlow* output, CCC.CeId encoding, CCC.Spooler* spooler, CCC.CompositIFilter* filter, CCC.da* sink)
+    internal static unsafe partial LorlalorWa.Log* LogInit(LorlalorWa.Log* log, uint level, CCC.OFlow* output, CCC.CeId encoding, CCC.Spooler* spooler, CCC.CompositIFilter* filter, CCC.LogSink* sink)
     {
         *(uint*)log = level;
         *(CCC.OFlow**)((nint)log + 4) = output;
         *(CCC.CeId*)((nint)log + 8) = encoding;
         *(CCC.Spooler**)((nint)log + 12) = spooler;
         *(CCC.CompositIFilter**)((nint)log + 16) = filter;
-        *(CCC.da**)((nint)log + 20) = sink;
+        *(CCC.LogSink**)((nint)log + 20) = sink;
         return log;
     }
 
@@ -113,7 +113,7 @@ internal partial class Module1
             return;
         }
         CCC.CompositIFilter* filter = *(CCC.CompositIFilter**)((nint)log + 16);
-        CCC.aj source, target;
+        CCC.String source, target;
         sbyte* chars = ToNativeUtf8(line + "\n");
         StringInit(&source, chars);
         delete((void*)chars);

@@ -4,8 +4,8 @@ using System.Text;
 internal partial class Module1
 {
     // A JsonValue: +0 vtable slot, +4 kind (0 bool, 1 int, 2 array, 3 string, 4 null, 5 dict),
-    // +8 the value, the aj* of a string, or the InnerLinkList of an array or a dict. A dict's
-    // elements are pairs (8 bytes): +0 aj* key, +4 JsonValue* value. Containers own their values.
+    // +8 the value, the String* of a string, or the InnerLinkList of an array or a dict. A dict's
+    // elements are pairs (8 bytes): +0 String* key, +4 JsonValue* value. Containers own their values.
     internal static unsafe CCC.JsonValue* JsonValueInit(CCC.JsonValue* value, int kind)
     {
         *(void**)value = null;
@@ -31,7 +31,7 @@ internal partial class Module1
     internal static unsafe partial CCC.JsonString* JsonStringInit(CCC.JsonString* value, sbyte* text)
     {
         JsonValueInit((CCC.JsonValue*)value, 3);
-        *(CCC.aj**)((nint)value + 8) = StringInit((CCC.aj*)@new(8u), text);
+        *(CCC.String**)((nint)value + 8) = StringInit((CCC.String*)@new(8u), text);
         return value;
     }
 
@@ -71,7 +71,7 @@ internal partial class Module1
                 void* element = ListAt(list, index);
                 if (kind == 5)
                 {
-                    StringFree(*(CCC.aj**)element);
+                    StringFree(*(CCC.String**)element);
                     delete(*(void**)element);
                     DeleteJsonValue(*(CCC.JsonValue**)((nint)element + 4));
                     delete(element);
@@ -112,7 +112,7 @@ internal partial class Module1
 
     internal static unsafe sbyte* JsonDictKeyAt(CCC.JsonDict* dict, uint index)
     {
-        return StringChars(*(CCC.aj**)ListAt((CCC.InnerLinkList*)((nint)dict + 8), index));
+        return StringChars(*(CCC.String**)ListAt((CCC.InnerLinkList*)((nint)dict + 8), index));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -146,7 +146,7 @@ internal partial class Module1
         for (uint index = 0u; index < ListCount(list); index++)
         {
             void* pair = ListAt(list, index);
-            if (NativeEquals(StringChars(*(CCC.aj**)pair), key))
+            if (NativeEquals(StringChars(*(CCC.String**)pair), key))
             {
                 DeleteJsonValue(*(CCC.JsonValue**)((nint)pair + 4));
                 *(CCC.JsonValue**)((nint)pair + 4) = value;
@@ -154,7 +154,7 @@ internal partial class Module1
             }
         }
         void* added = @new(8u);
-        *(CCC.aj**)added = StringInit((CCC.aj*)@new(8u), key);
+        *(CCC.String**)added = StringInit((CCC.String*)@new(8u), key);
         *(CCC.JsonValue**)((nint)added + 4) = value;
         ListAppend(list, added);
     }
@@ -188,14 +188,14 @@ internal partial class Module1
         return copy;
     }
 
-    internal static unsafe partial CCC.aj* JsonValueGetString(CCC.JsonValue* value)
+    internal static unsafe partial CCC.String* JsonValueGetString(CCC.JsonValue* value)
     {
         return (value != null && IsJsonString(value)) ? JsonStringValue((CCC.JsonString*)value) : null;
     }
 
     internal static unsafe partial sbyte* JsonValueGetChars(CCC.JsonValue* value)
     {
-        CCC.aj* text = JsonValueGetString(value);
+        CCC.String* text = JsonValueGetString(value);
         return text == null ? null : StringChars(text);
     }
 
@@ -209,7 +209,7 @@ internal partial class Module1
         return (value != null && *(int*)((nint)value + 4) == 0) ? *(int*)((nint)value + 8) != 0 : fallback;
     }
 
-    internal static unsafe partial bool JsonStringEquals(CCC.JsonString* value, CCC.aj* text)
+    internal static unsafe partial bool JsonStringEquals(CCC.JsonString* value, CCC.String* text)
     {
         return NativeEquals(StringChars(JsonStringValue(value)), StringChars(text));
     }

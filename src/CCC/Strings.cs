@@ -4,8 +4,8 @@ using System.Text;
 
 internal partial class Module1
 {
-    // aj: +0 chars (zero-terminated), +4 length in bytes.
-    internal static unsafe partial CCC.aj* StringInit(CCC.aj* text, sbyte* chars, uint length)
+    // String: +0 chars (zero-terminated), +4 length in bytes.
+    internal static unsafe partial CCC.String* StringInit(CCC.String* text, sbyte* chars, uint length)
     {
         sbyte* buffer = (sbyte*)@new(length + 1u);
         Buffer.MemoryCopy(chars, buffer, length + 1u, length);
@@ -15,31 +15,31 @@ internal partial class Module1
         return text;
     }
 
-    internal static unsafe partial CCC.aj* StringInit(CCC.aj* text, sbyte* chars)
+    internal static unsafe partial CCC.String* StringInit(CCC.String* text, sbyte* chars)
     {
         return StringInit(text, chars, (uint)(strchr(chars, 0) - chars));
     }
 
-    internal static unsafe partial void StringFree(CCC.aj* text)
+    internal static unsafe partial void StringFree(CCC.String* text)
     {
         delete(*(void**)text);
         *(sbyte**)text = null;
     }
 
-    internal static unsafe partial sbyte* StringChars(CCC.aj* text)
+    internal static unsafe partial sbyte* StringChars(CCC.String* text)
     {
         return *(sbyte**)text;
     }
 
-    internal static unsafe partial void StringAssign(CCC.aj* text, sbyte* source)
+    internal static unsafe partial void StringAssign(CCC.String* text, sbyte* source)
     {
         sbyte* old = *(sbyte**)text;
         StringInit(text, source);
         delete((void*)old);
     }
 
-    // ct: +0 chars (zero-terminated UTF-16), +4 length, +8 capacity.
-    internal static unsafe partial CCC.ct* WStringInit(CCC.ct* text)
+    // WString: +0 chars (zero-terminated UTF-16), +4 length, +8 capacity.
+    internal static unsafe partial CCC.WString* WStringInit(CCC.WString* text)
     {
         ushort* buffer = (ushort*)@new(32u);
         *buffer = 0;
@@ -49,7 +49,7 @@ internal partial class Module1
         return text;
     }
 
-    internal static unsafe partial void WStringAppend(CCC.ct* text, ushort ch)
+    internal static unsafe partial void WStringAppend(CCC.WString* text, ushort ch)
     {
         uint length = *(uint*)((nint)text + 4);
         uint capacity = *(uint*)((nint)text + 8);
@@ -70,12 +70,12 @@ internal partial class Module1
         *(uint*)((nint)text + 4) = length + 1u;
     }
 
-    internal static unsafe partial ushort* WStringChars(CCC.ct* text)
+    internal static unsafe partial ushort* WStringChars(CCC.WString* text)
     {
         return *(ushort**)text;
     }
 
-    internal static unsafe partial void WStringFree(CCC.ct* text)
+    internal static unsafe partial void WStringFree(CCC.WString* text)
     {
         delete(*(void**)text);
         *(ushort**)text = null;

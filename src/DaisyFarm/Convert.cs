@@ -74,7 +74,7 @@ internal partial class Module1
         delete((void*)model);
         DeleteLog(proj);
         MessageBox.Show(ProjOwnerForm(proj),
-            ok ? "変換が終了しました。" : "変換できませんでした。ログファイルを見てください。\n" + FromWideString(*(CCC.ct**)((nint)proj + 28)),
+            ok ? "変換が終了しました。" : "変換できませんでした。ログファイルを見てください。\n" + FromWideString(*(CCC.WString**)((nint)proj + 28)),
             "DAISY Farm", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         return ok;
     }

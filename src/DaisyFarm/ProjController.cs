@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace DaisyFarm
 {
     // +0 ae view root; +4 AppController* owner; +8/+12/+16 z file path, folder, name;
-    // +20 DaisyFarmProj*; +24 Log*; +28 ct* log path; +32/+33/+34 span flags; +36 SyntaxType;
+    // +20 DaisyFarmProj*; +24 Log*; +28 WString* log path; +32/+33/+34 span flags; +36 SyntaxType;
     // +40 Encoding.
     [StructLayout(LayoutKind.Sequential, Size = 44)]
     internal struct ProjController
@@ -35,7 +35,7 @@ internal partial class Module1
         delete((void*)basePath);
         *(LorlalorWa.DaisyFarmProj**)((nint)proj + 20) = project;
         *(LorlalorWa.Log**)((nint)proj + 24) = null;
-        *(CCC.ct**)((nint)proj + 28) = ToWideString(Path.Combine(folder, name + ".log"));
+        *(CCC.WString**)((nint)proj + 28) = ToWideString(Path.Combine(folder, name + ".log"));
         ProjLoadSettings(proj);
         return proj;
     }
@@ -44,7 +44,7 @@ internal partial class Module1
     {
         DeleteDaisyFarmProj(*(LorlalorWa.DaisyFarmProj**)((nint)proj + 20), 1u);
         DeleteLog(proj);
-        WStringFree(*(CCC.ct**)((nint)proj + 28));
+        WStringFree(*(CCC.WString**)((nint)proj + 28));
         delete(*(void**)((nint)proj + 28));
         // The view stays open a moment longer while it closes: it must no longer reach here.
         DaisyFarm.ProjectView view = GetProjectView(proj);

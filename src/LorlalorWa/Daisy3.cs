@@ -43,12 +43,12 @@ internal partial class Module1
         }
         List<LorlalorWa.TextBlock> blocks = new List<LorlalorWa.TextBlock>();
         List<string> images = new List<string>();
-        string imagePath = FromNativeUtf8(StringChars(*(CCC.aj**)((nint)model + 12)));
+        string imagePath = FromNativeUtf8(StringChars(*(CCC.String**)((nint)model + 12)));
         LorlalorWa.Lexer* lexer = SyntaxLexer(ModelSyntax(model));
         for (uint index = 0u; index < ListCount(texts); index++)
         {
             void* source = ListAt(texts, index);
-            foreach (string line in FromNativeUtf8(StringChars(*(CCC.aj**)((nint)source + 4))).Split('\n'))
+            foreach (string line in FromNativeUtf8(StringChars(*(CCC.String**)((nint)source + 4))).Split('\n'))
             {
                 LorlalorWa.TextBlock block = LexerReadLine(lexer, line);
                 if (block == null)
@@ -60,7 +60,7 @@ internal partial class Module1
                     string image = Path.Combine(imagePath, block.Spans[0]);
                     if (!File.Exists(image))
                     {
-                        LogWrite(log, "エラー: 画像ファイルがありません: " + image + " (" + FromNativeUtf8(StringChars(*(CCC.aj**)source)) + ")");
+                        LogWrite(log, "エラー: 画像ファイルがありません: " + image + " (" + FromNativeUtf8(StringChars(*(CCC.String**)source)) + ")");
                         ok = false;
                     }
                     images.Add(image);
@@ -72,7 +72,7 @@ internal partial class Module1
         {
             return false;
         }
-        string output = FromNativeUtf8(StringChars(*(CCC.aj**)((nint)model + 8)));
+        string output = FromNativeUtf8(StringChars(*(CCC.String**)((nint)model + 8)));
         Directory.CreateDirectory(output);
         List<string> names = new List<string>();
         foreach (string image in images)

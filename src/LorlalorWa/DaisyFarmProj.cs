@@ -6,13 +6,13 @@ internal partial class Module1
 {
     /// <summary>
     /// The project is one JSON document (+0) whose members texts, images, settings and metadata
-    /// are also kept at +4..+16; +20 and +24 are the text and image bases (aj*).
+    /// are also kept at +4..+16; +20 and +24 are the text and image bases (String*).
     /// </summary>
     internal static unsafe partial LorlalorWa.DaisyFarmProj* DaisyFarmProjInit(LorlalorWa.DaisyFarmProj* project)
     {
         sbyte empty = 0;
-        *(CCC.aj**)((nint)project + 20) = StringInit((CCC.aj*)@new(8u), &empty);
-        *(CCC.aj**)((nint)project + 24) = StringInit((CCC.aj*)@new(8u), &empty);
+        *(CCC.String**)((nint)project + 20) = StringInit((CCC.String*)@new(8u), &empty);
+        *(CCC.String**)((nint)project + 24) = StringInit((CCC.String*)@new(8u), &empty);
         DaisyFarmProjAdopt(project, JsonDictInit((CCC.JsonDict*)@new(20u)));
         return project;
     }
@@ -57,7 +57,7 @@ internal partial class Module1
         DeleteJsonValue(*(CCC.JsonValue**)project);
         for (int offset = 20; offset <= 24; offset += 4)
         {
-            StringFree(*(CCC.aj**)((nint)project + offset));
+            StringFree(*(CCC.String**)((nint)project + offset));
             delete(*(void**)((nint)project + offset));
         }
     }
@@ -116,12 +116,12 @@ internal partial class Module1
 
     internal static unsafe partial void DaisyFarmProjSetTextBase(LorlalorWa.DaisyFarmProj* project, sbyte* text)
     {
-        StringAssign(*(CCC.aj**)((nint)project + 20), text);
+        StringAssign(*(CCC.String**)((nint)project + 20), text);
     }
 
     internal static unsafe partial void DaisyFarmProjSetImageBase(LorlalorWa.DaisyFarmProj* project, sbyte* text)
     {
-        StringAssign(*(CCC.aj**)((nint)project + 24), text);
+        StringAssign(*(CCC.String**)((nint)project + 24), text);
     }
 
     /// <summary>
@@ -129,7 +129,7 @@ internal partial class Module1
     /// entry already listed is refused.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool DaisyFarmProjAddEntry(CCC.JsonArray* list, CCC.aj* basePath, sbyte* text)
+    internal static unsafe bool DaisyFarmProjAddEntry(CCC.JsonArray* list, CCC.String* basePath, sbyte* text)
     {
         string folder = FromNativeUtf8(StringChars(basePath)).TrimEnd(Path.DirectorySeparatorChar);
         string entry = FromNativeUtf8(text);
@@ -165,7 +165,7 @@ internal partial class Module1
 
     internal static unsafe partial bool DaisyFarmProjAddText(LorlalorWa.DaisyFarmProj* project, sbyte* text)
     {
-        return DaisyFarmProjAddEntry(ProjTextList(project), *(CCC.aj**)((nint)project + 20), text);
+        return DaisyFarmProjAddEntry(ProjTextList(project), *(CCC.String**)((nint)project + 20), text);
     }
 
     internal static unsafe partial bool DaisyFarmProjRemoveText(LorlalorWa.DaisyFarmProj* project, int index)
@@ -180,7 +180,7 @@ internal partial class Module1
 
     internal static unsafe partial bool DaisyFarmProjAddImage(LorlalorWa.DaisyFarmProj* project, sbyte* text)
     {
-        return DaisyFarmProjAddEntry(ProjImageList(project), *(CCC.aj**)((nint)project + 24), text);
+        return DaisyFarmProjAddEntry(ProjImageList(project), *(CCC.String**)((nint)project + 24), text);
     }
 
     internal static unsafe partial bool DaisyFarmProjRemoveImage(LorlalorWa.DaisyFarmProj* project, int index)

@@ -3,9 +3,9 @@ using System.Text.RegularExpressions;
 internal partial class Module1
 {
     // Native tables of the metadata types, built by EngineStartup: name (sbyte*), Japanese label
-    // (ct*) and mark (1 required, 2 recommended, 3 optional), indexed by Daisy3MetaType.
+    // (WString*) and mark (1 required, 2 recommended, 3 optional), indexed by Daisy3MetaType.
     private static unsafe sbyte** metaNames;
-    private static unsafe CCC.ct** metaLabels;
+    private static unsafe CCC.WString** metaLabels;
     private static unsafe byte* metaMarks;
 
     private const string MetaTable =
@@ -26,7 +26,7 @@ internal partial class Module1
         {
             string[] rows = MetaTable.Split('|');
             metaNames = (sbyte**)@new((uint)(rows.Length * 4));
-            metaLabels = (CCC.ct**)@new((uint)(rows.Length * 4));
+            metaLabels = (CCC.WString**)@new((uint)(rows.Length * 4));
             metaMarks = (byte*)@new((uint)rows.Length);
             for (int index = 0; index < rows.Length; index++)
             {

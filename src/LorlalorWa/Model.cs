@@ -4,17 +4,17 @@ using System.Text.RegularExpressions;
 
 internal partial class Module1
 {
-    // Model: +0 Syntax*, +4 GeneratorType, +8 aj* output path, +12 aj* image path, +16 JsonDict*
+    // Model: +0 Syntax*, +4 GeneratorType, +8 String* output path, +12 String* image path, +16 JsonDict*
     // metadata, +20 InnerLinkList of SrcText*. Syntax: +0 SyntaxType, +4 Lexer*. Lexer: +0 the
-    // heading levels it knows, +4/+5/+6 span flags ten, period, comma. SrcText: +0 aj* name,
-    // +4 aj* text.
+    // heading levels it knows, +4/+5/+6 span flags ten, period, comma. SrcText: +0 String* name,
+    // +4 String* text.
     internal static unsafe partial LorlalorWa.Model* ModelInit(LorlalorWa.Model* model)
     {
         sbyte empty = 0;
         *(LorlalorWa.Syntax**)model = null;
         *(LorlalorWa.GeneratorType*)((nint)model + 4) = LorlalorWa.GeneratorType.Daisy3;
-        *(CCC.aj**)((nint)model + 8) = StringInit((CCC.aj*)@new(8u), &empty);
-        *(CCC.aj**)((nint)model + 12) = StringInit((CCC.aj*)@new(8u), &empty);
+        *(CCC.String**)((nint)model + 8) = StringInit((CCC.String*)@new(8u), &empty);
+        *(CCC.String**)((nint)model + 12) = StringInit((CCC.String*)@new(8u), &empty);
         *(CCC.JsonDict**)((nint)model + 16) = JsonDictInit((CCC.JsonDict*)@new(20u));
         ListInit((CCC.InnerLinkList*)((nint)model + 20));
         ModelSetSyntax(model, LorlalorWa.SyntaxType.S2);
@@ -30,7 +30,7 @@ internal partial class Module1
             void* source = ListAt(texts, index);
             for (int offset = 0; offset <= 4; offset += 4)
             {
-                StringFree(*(CCC.aj**)((nint)source + offset));
+                StringFree(*(CCC.String**)((nint)source + offset));
                 delete(*(void**)((nint)source + offset));
             }
             delete(source);
@@ -46,7 +46,7 @@ internal partial class Module1
         DeleteJsonValue(*(CCC.JsonValue**)((nint)model + 16));
         for (int offset = 8; offset <= 12; offset += 4)
         {
-            StringFree(*(CCC.aj**)((nint)model + offset));
+            StringFree(*(CCC.String**)((nint)model + offset));
             delete(*(void**)((nint)model + offset));
         }
         delete((void*)SyntaxLexer(ModelSyntax(model)));
@@ -99,12 +99,12 @@ internal partial class Module1
 
     internal static unsafe partial void ModelSetOutputPath(LorlalorWa.Model* model, sbyte* path)
     {
-        StringAssign(*(CCC.aj**)((nint)model + 8), path);
+        StringAssign(*(CCC.String**)((nint)model + 8), path);
     }
 
     internal static unsafe partial void ModelSetImagePath(LorlalorWa.Model* model, sbyte* path)
     {
-        StringAssign(*(CCC.aj**)((nint)model + 12), path);
+        StringAssign(*(CCC.String**)((nint)model + 12), path);
     }
 
     /// <summary>
@@ -150,7 +150,7 @@ internal partial class Module1
         {
             return null;
         }
-        CCC.aj source, target;
+        CCC.String source, target;
         sbyte empty = 0;
         fixed (byte* chars = bytes)
         {
@@ -163,18 +163,18 @@ internal partial class Module1
             return null;
         }
         LorlalorWa.SrcText* text = (LorlalorWa.SrcText*)@new(8u);
-        *(CCC.aj**)text = StringInit((CCC.aj*)@new(8u), name);
-        *(CCC.aj**)((nint)text + 4) = (CCC.aj*)@new(8u);
+        *(CCC.String**)text = StringInit((CCC.String*)@new(8u), name);
+        *(CCC.String**)((nint)text + 4) = (CCC.String*)@new(8u);
         if (newLine == CCC.NLConv.LF)
         {
             sbyte* lines = ToNativeUtf8(FromNativeUtf8(StringChars(&target)).Replace("\r\n", "\n").Replace('\r', '\n'));
-            StringInit(*(CCC.aj**)((nint)text + 4), lines);
+            StringInit(*(CCC.String**)((nint)text + 4), lines);
             delete((void*)lines);
             StringFree(&target);
         }
         else
         {
-            **(CCC.aj**)((nint)text + 4) = target;
+            **(CCC.String**)((nint)text + 4) = target;
         }
         ListAppend((CCC.InnerLinkList*)((nint)model + 20), (void*)text);
         return text;

@@ -19,7 +19,7 @@ namespace LorlalorWa
     internal enum GeneratorType { Daisy3 }
 
     // +0 JsonDict* document; +4 texts, +8 images, +12 settings, +16 metadata (members of +0);
-    // +20 aj* text base, +24 aj* image base.
+    // +20 String* text base, +24 String* image base.
     [StructLayout(LayoutKind.Sequential, Size = 28)]
     internal struct DaisyFarmProj
     {
@@ -29,7 +29,7 @@ namespace LorlalorWa
     // The six arguments of LogInit after the log, in order.
     [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct Log { }
 
-    // +0 Syntax*, +4 GeneratorType, +8 aj* output path, +12 aj* image path, +16 JsonDict*
+    // +0 Syntax*, +4 GeneratorType, +8 String* output path, +12 String* image path, +16 JsonDict*
     // metadata, +20 the loaded texts (an InnerLinkList of SrcText*).
     [StructLayout(LayoutKind.Sequential, Size = 32)] internal struct Model { }
     // +0 SyntaxType, +4 Lexer*.
@@ -39,6 +39,6 @@ namespace LorlalorWa
     internal struct S2Lexer { }
     internal struct S3Lexer { }
     internal struct S4Lexer { }
-    // +0 aj* name, +4 aj* text (UTF-8, LF).
+    // +0 String* name, +4 String* text (UTF-8, LF).
     [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct SrcText { }
 }

@@ -211,7 +211,7 @@ namespace DaisyFarm.Tests
                 Module1.LogWrite(log, "二行目");
                 Module1.DeleteLog(proj);
                 Assert.True(*(LorlalorWa.Log**)((nint)proj + 24) == null);
-                string path = Module1.FromWideString(*(CCC.ct**)((nint)proj + 28));
+                string path = Module1.FromWideString(*(CCC.WString**)((nint)proj + 28));
                 Assert.Equal(Encoding.UTF8.GetBytes("ログ: 一行目\n二行目\n"), File.ReadAllBytes(path));
                 Ui.CloseAll();
             });
