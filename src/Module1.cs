@@ -739,7 +739,7 @@ internal partial class Module1
 
     internal static unsafe void AppSetForm(DaisyFarm.AppController* app, DaisyFarm.Form1 form)
     {
-        FormRootAssign((y*)app, form);
+        FormRootAssign((gcroot<DaisyFarm.Form1>*)app, form);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -799,35 +799,35 @@ internal partial class Module1
 
     internal static unsafe void SetProjectView(DaisyFarm.ProjController* proj, DaisyFarm.ProjectView view_)
     {
-        ViewRootAssign((ae*)proj, view_);
+        ViewRootAssign((gcroot<DaisyFarm.ProjectView>*)proj, view_);
     }
 
     internal static unsafe DaisyFarm.ProjectView GetProjectView(DaisyFarm.ProjController* proj)
     {
-        return ViewRootGet((ae*)proj);
+        return ViewRootGet((gcroot<DaisyFarm.ProjectView>*)proj);
     }
 
     internal static unsafe string GetProjectFilePath(DaisyFarm.ProjController* proj)
     {
         // The controller string roots are at offsets 8 (file path), 12 (directory) and 16 (name).
-        return StringRootGet((z*)((nint)proj + 8));
+        return StringRootGet((gcroot<string>*)((nint)proj + 8));
     }
 
     internal static unsafe string GetProjectDirectory(DaisyFarm.ProjController* proj)
     {
-        return StringRootGet((z*)((nint)proj + 12));
+        return StringRootGet((gcroot<string>*)((nint)proj + 12));
     }
 
     internal static unsafe string GetProjectName(DaisyFarm.ProjController* proj)
     {
-        return StringRootGet((z*)((nint)proj + 16));
+        return StringRootGet((gcroot<string>*)((nint)proj + 16));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool ConfirmExit(DaisyFarm.AppController* app)
     {
         return ((MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "終了しますか？", 
   "DAISY Farm", 
   MessageBoxButtons.OKCancel, 
@@ -850,14 +850,14 @@ internal partial class Module1
         // The view is registered in the controller's handle before it is shown, so code reached
         // from Show can find it.
         DaisyFarm.ProjectView view = new DaisyFarm.ProjectView(proj);
-        ViewRootAssign((ae*)proj, view);
-        view.MdiParent = (Form)FormRootGet((y*)app);
+        ViewRootAssign((gcroot<DaisyFarm.ProjectView>*)proj, view);
+        view.MdiParent = (Form)FormRootGet((gcroot<DaisyFarm.Form1>*)app);
         view.Show();
     }
 
     internal static unsafe DaisyFarm.ProjectView GetActiveProjectView(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         if (form == null)
         {
             return null;
@@ -875,7 +875,7 @@ internal partial class Module1
 
     internal static unsafe DaisyFarm.ProjController* GetActiveProjController(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         if (view == null)
         {
@@ -889,7 +889,7 @@ internal partial class Module1
     {
         // Project commands act on the active MDI child. With none open, or no controller behind
         // it, they return false and do nothing.
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -902,7 +902,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool AddTextFile(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -915,7 +915,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool EditTextFile(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -928,7 +928,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool RemoveTextFile(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -941,7 +941,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool PreviewProject(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -954,7 +954,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool AddImageFile(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -967,7 +967,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool EditImageFile(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -980,7 +980,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool RemoveImageFile(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -993,7 +993,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool ConvertProject(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -1006,7 +1006,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool ClearOutput(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -1019,7 +1019,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool ShowSettings(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
@@ -1041,7 +1041,7 @@ internal partial class Module1
             object value = key.GetValue("TextEditor");
             if (value != null)
             {
-                StringRootAssign((z*)((nint)app + 20), value as string);
+                StringRootAssign((gcroot<string>*)((nint)app + 20), value as string);
             }
             key.Close();
         }
@@ -1060,7 +1060,7 @@ internal partial class Module1
         }
         try
         {
-            key.SetValue("TextEditor", (object)StringRootGet((z*)((nint)app + 20)));
+            key.SetValue("TextEditor", (object)StringRootGet((gcroot<string>*)((nint)app + 20)));
         }
         catch (System.Exception)
         {
@@ -1083,7 +1083,7 @@ internal partial class Module1
             // Help pages are looked up in the folder string at offset 4 of the app controller.
             // Only a Win32Exception, such as a missing file or no associated program, is shown to
             // the user; other exceptions propagate.
-            System.Text.StringBuilder path = new System.Text.StringBuilder(StringRootGet((z*)((nint)app + 4)));
+            System.Text.StringBuilder path = new System.Text.StringBuilder(StringRootGet((gcroot<string>*)((nint)app + 4)));
             path.Append("\\jp_help_pc.html");
             process.StartInfo.FileName = path.ToString();
             process.StartInfo.Verb = "Open";
@@ -1094,7 +1094,7 @@ internal partial class Module1
         catch (System.ComponentModel.Win32Exception)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "ヘルプファイル(jp_help_pc.html)が開けません。", 
   "エラー: ヘルプ", 
   MessageBoxButtons.OK, 
@@ -1114,7 +1114,7 @@ internal partial class Module1
         try
         {
             System.Diagnostics.Process process = new System.Diagnostics.Process();
-            System.Text.StringBuilder path = new System.Text.StringBuilder(StringRootGet((z*)((nint)app + 4)));
+            System.Text.StringBuilder path = new System.Text.StringBuilder(StringRootGet((gcroot<string>*)((nint)app + 4)));
             path.Append("\\index.html");
             process.StartInfo.FileName = path.ToString();
             process.StartInfo.Verb = "Open";
@@ -1125,7 +1125,7 @@ internal partial class Module1
         catch (System.ComponentModel.Win32Exception)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "ヘルプ目次ファイル(index.html)が開けません。", 
   "エラー: ヘルプ目次ファイル", 
   MessageBoxButtons.OK, 
@@ -1148,7 +1148,7 @@ internal partial class Module1
   "DAISY Farm Version 1.1.1\n\nビルド: {0}\n\nWebAsmエンジン Copyright 2005-2013 (C) エグザンプル工房\nPresented by エグザンプル財団", 
   (object)build);
         MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   message, 
   "バージョン情報", 
   MessageBoxButtons.OK, 
@@ -1159,13 +1159,13 @@ internal partial class Module1
 
     internal static unsafe void AddFileCommand(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1176,7 +1176,7 @@ internal partial class Module1
         {
             // Tab 1 is the text file list and tab 2 is the image list. Any other tab gets a
             // message instead of an action.
-            switch (ViewRootGet((ae*)proj).selectedTabIndex())
+            switch (ViewRootGet((gcroot<DaisyFarm.ProjectView>*)proj).selectedTabIndex())
             {
                 case 1:
                 {
@@ -1191,7 +1191,7 @@ internal partial class Module1
                 default:
                 {
                     MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "テキストファイルもしくは画像ファイルのタブを選択してください", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1205,13 +1205,13 @@ internal partial class Module1
 
     internal static unsafe void EditFileCommand(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1220,7 +1220,7 @@ internal partial class Module1
         }
         else
         {
-            switch (ViewRootGet((ae*)proj).selectedTabIndex())
+            switch (ViewRootGet((gcroot<DaisyFarm.ProjectView>*)proj).selectedTabIndex())
             {
                 case 1:
                 {
@@ -1235,7 +1235,7 @@ internal partial class Module1
                 default:
                 {
                     MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "テキストファイルもしくは画像ファイルのタブを選択してください", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1249,13 +1249,13 @@ internal partial class Module1
 
     internal static unsafe void RemoveFileCommand(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         DaisyFarm.ProjController* proj;
         if (view == null || (proj = view.getProjController()) == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1264,7 +1264,7 @@ internal partial class Module1
         }
         else
         {
-            switch (ViewRootGet((ae*)proj).selectedTabIndex())
+            switch (ViewRootGet((gcroot<DaisyFarm.ProjectView>*)proj).selectedTabIndex())
             {
                 case 1:
                 {
@@ -1279,7 +1279,7 @@ internal partial class Module1
                 default:
                 {
                     MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "テキストファイルもしくは画像ファイルのタブを選択してください", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1293,12 +1293,12 @@ internal partial class Module1
 
     internal static unsafe void ConvertCommand(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1313,12 +1313,12 @@ internal partial class Module1
 
     internal static unsafe void ClearOutputCommand(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1333,12 +1333,12 @@ internal partial class Module1
 
     internal static unsafe void PreviewCommand(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1353,12 +1353,12 @@ internal partial class Module1
 
     internal static unsafe void SettingsCommand(DaisyFarm.AppController* app)
     {
-        Form form = FormRootTarget((y*)app).ActiveMdiChild;
+        Form form = FormRootTarget((gcroot<DaisyFarm.Form1>*)app).ActiveMdiChild;
         DaisyFarm.ProjectView view = (form == null) ? null : ((DaisyFarm.ProjectView)form);
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)), 
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1378,7 +1378,7 @@ internal partial class Module1
     /// </summary>
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static unsafe y* FormRootInit(y* root)
+    internal static unsafe gcroot<DaisyFarm.Form1>* FormRootInit(gcroot<DaisyFarm.Form1>* root)
     {
         // A handle is allocated even for a null target so Assign can later retarget it without
         // allocating again.
@@ -1387,7 +1387,7 @@ internal partial class Module1
         return root;
     }
 
-    internal static unsafe y* FormRootInit(y* root, DaisyFarm.Form1 target)
+    internal static unsafe gcroot<DaisyFarm.Form1>* FormRootInit(gcroot<DaisyFarm.Form1>* root, DaisyFarm.Form1 target)
     {
         IntPtr handle = (IntPtr)GCHandle.Alloc(target);
         *(int*)root = (int)handle.ToPointer();
@@ -1396,7 +1396,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FormRootFree(y* root)
+    internal static unsafe void FormRootFree(gcroot<DaisyFarm.Form1>* root)
     {
         // The slot is zeroed after the handle is freed, so a leftover value cannot be turned back
         // into a freed handle.
@@ -1408,7 +1408,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe y* FormRootAssign(y* root, DaisyFarm.Form1 target)
+    internal static unsafe gcroot<DaisyFarm.Form1>* FormRootAssign(gcroot<DaisyFarm.Form1>* root, DaisyFarm.Form1 target)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1416,7 +1416,7 @@ internal partial class Module1
         return root;
     }
 
-    internal static unsafe y* FormRootAssign(y* root, y* other)
+    internal static unsafe gcroot<DaisyFarm.Form1>* FormRootAssign(gcroot<DaisyFarm.Form1>* root, gcroot<DaisyFarm.Form1>* other)
     {
         DaisyFarm.Form1 target = FormRootGet(other);
         IntPtr pointer = new IntPtr(*(int*)root);
@@ -1426,7 +1426,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static unsafe DaisyFarm.Form1 FormRootGet(y* root)
+    internal static unsafe DaisyFarm.Form1 FormRootGet(gcroot<DaisyFarm.Form1>* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1434,7 +1434,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static unsafe DaisyFarm.Form1 FormRootTarget(y* root)
+    internal static unsafe DaisyFarm.Form1 FormRootTarget(gcroot<DaisyFarm.Form1>* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1443,7 +1443,7 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static unsafe z* StringRootInit(z* root)
+    internal static unsafe gcroot<string>* StringRootInit(gcroot<string>* root)
     {
         IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
         *(int*)root = (int)handle.ToPointer();
@@ -1452,7 +1452,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void StringRootFree(z* root)
+    internal static unsafe void StringRootFree(gcroot<string>* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1462,7 +1462,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe z* StringRootAssign(z* root, string target)
+    internal static unsafe gcroot<string>* StringRootAssign(gcroot<string>* root, string target)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1471,7 +1471,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static unsafe string StringRootGet(z* root)
+    internal static unsafe string StringRootGet(gcroot<string>* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1659,7 +1659,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe ae* ViewRootAssign(ae* root, DaisyFarm.ProjectView target)
+    internal static unsafe gcroot<DaisyFarm.ProjectView>* ViewRootAssign(gcroot<DaisyFarm.ProjectView>* root, DaisyFarm.ProjectView target)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1668,7 +1668,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static unsafe DaisyFarm.ProjectView ViewRootGet(ae* root)
+    internal static unsafe DaisyFarm.ProjectView ViewRootGet(gcroot<DaisyFarm.ProjectView>* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -1813,7 +1813,7 @@ internal partial class Module1
 
     internal static unsafe string GetTextEditorPath(DaisyFarm.AppController* app)
     {
-        return StringRootGet((z*)((nint)app + 20));
+        return StringRootGet((gcroot<string>*)((nint)app + 20));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1887,7 +1887,7 @@ internal partial class Module1
         // The output folder is the project directory (offset 12) plus "daisy3book". The whole tree
         // is deleted recursively with no confirmation. Exceptions from Directory.Delete, such as a
         // locked file, are not caught here.
-        string path = StringRootGet((z*)((nint)proj + 12));
+        string path = StringRootGet((gcroot<string>*)((nint)proj + 12));
         path = path + "\\daisy3book";
         if (System.IO.Directory.Exists(path))
         {
@@ -1970,7 +1970,7 @@ internal partial class Module1
         {
             return true;
         }
-        ViewRootTarget((ae*)proj).selectSettingTab();
+        ViewRootTarget((gcroot<DaisyFarm.ProjectView>*)proj).selectSettingTab();
         return true;
     }
 
@@ -1984,12 +1984,12 @@ internal partial class Module1
 
     internal static unsafe void ProjSkipCloseCheck(DaisyFarm.ProjController* proj)
     {
-        ViewRootTarget((ae*)proj).setSkipCloseCheckP();
+        ViewRootTarget((gcroot<DaisyFarm.ProjectView>*)proj).setSkipCloseCheckP();
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static unsafe ae* ViewRootInit(ae* root)
+    internal static unsafe gcroot<DaisyFarm.ProjectView>* ViewRootInit(gcroot<DaisyFarm.ProjectView>* root)
     {
         IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
         *(int*)root = (int)handle.ToPointer();
@@ -1998,7 +1998,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void ViewRootFree(ae* root)
+    internal static unsafe void ViewRootFree(gcroot<DaisyFarm.ProjectView>* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -2007,7 +2007,7 @@ internal partial class Module1
     }
 
     [SecuritySafeCritical]
-    internal static unsafe DaisyFarm.ProjectView ViewRootTarget(ae* root)
+    internal static unsafe DaisyFarm.ProjectView ViewRootTarget(gcroot<DaisyFarm.ProjectView>* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -2647,7 +2647,7 @@ internal partial class Module1
     internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* support)
     {
         // The message is set before the step runs, so a failure reports this stage.
-        StringRootAssign((z*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        StringRootAssign((gcroot<string>*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         wq();
     }
 
@@ -2655,7 +2655,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* support)
     {
-        StringRootAssign((z*)support, "The C++ module failed to load during registration for the unload events.\n");
+        StringRootAssign((gcroot<string>*)support, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(DomainUnload));
     }
 
@@ -2730,14 +2730,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe b.LanguageSupport* LanguageSupportInit(b.LanguageSupport* support)
     {
-        StringRootInit((z*)support);
+        StringRootInit((gcroot<string>*)support);
         return support;
     }
 
     [SecurityCritical]
     internal static unsafe void LanguageSupportFree(b.LanguageSupport* support)
     {
-        StringRootFree((z*)support);
+        StringRootFree((gcroot<string>*)support);
     }
 
     [SecurityCritical]
@@ -2751,7 +2751,7 @@ internal partial class Module1
         // happened in.
         try
         {
-            StringRootAssign((z*)support, "The C++ module failed to load.\n");
+            StringRootAssign((gcroot<string>*)support, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             // The increment sits in a finally block inside a constrained region, so a thread abort
             // cannot leave the counter raised without counted being set. Cleanup relies on the two
@@ -2774,7 +2774,7 @@ internal partial class Module1
             {
                 CleanupOnFailure(support, exception);
             }
-            ThrowModuleLoadException(StringRootGet((z*)support), exception);
+            ThrowModuleLoadException(StringRootGet((gcroot<string>*)support), exception);
         }
         catch
         {
@@ -2782,7 +2782,7 @@ internal partial class Module1
             {
                 CleanupOnFailure(support, null);
             }
-            ThrowModuleLoadException(StringRootGet((z*)support), null);
+            ThrowModuleLoadException(StringRootGet((gcroot<string>*)support), null);
         }
     }
 

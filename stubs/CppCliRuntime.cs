@@ -51,10 +51,4 @@ namespace b
 
 // gcroot<Form1^>, gcroot<String^>, gcroot<ProjectView^>: a GCHandle kept as an int.
 [StructLayout(LayoutKind.Sequential)]
-internal struct y { internal int handle; }
-
-[StructLayout(LayoutKind.Sequential)]
-internal struct z { internal int handle; }
-
-[StructLayout(LayoutKind.Sequential)]
-internal struct ae { internal int handle; }
+internal struct gcroot<T> { internal int handle; }

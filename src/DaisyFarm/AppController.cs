@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace DaisyFarm
 {
-    // +0 y form root; +4 z program folder; +20 z text editor path; +24 byte ready flag.
+    // +0 gcroot form; +4 gcroot program folder; +20 gcroot text editor path; +24 byte ready flag.
     [StructLayout(LayoutKind.Sequential, Size = 28)]
     internal struct AppController { }
 }
@@ -15,11 +15,11 @@ internal partial class Module1
 
     internal static unsafe DaisyFarm.AppController* nd(DaisyFarm.AppController* app)
     {
-        FormRootInit((y*)app);
-        StringRootInit((z*)((nint)app + 4));
-        StringRootInit((z*)((nint)app + 20));
+        FormRootInit((gcroot<DaisyFarm.Form1>*)app);
+        StringRootInit((gcroot<string>*)((nint)app + 4));
+        StringRootInit((gcroot<string>*)((nint)app + 20));
         // The folder has no trailing separator: the help page names are appended to it.
-        StringRootAssign((z*)((nint)app + 4), System.IO.Path.GetDirectoryName(typeof(Module1).Assembly.Location));
+        StringRootAssign((gcroot<string>*)((nint)app + 4), System.IO.Path.GetDirectoryName(typeof(Module1).Assembly.Location));
         LoadAppSettings(app);
         *(byte*)((nint)app + 24) = 1;
         return app;
@@ -29,9 +29,9 @@ internal partial class Module1
     {
         SaveAppSettings(app);
         *(byte*)((nint)app + 24) = 0;
-        StringRootFree((z*)((nint)app + 20));
-        StringRootFree((z*)((nint)app + 4));
-        FormRootFree((y*)app);
+        StringRootFree((gcroot<string>*)((nint)app + 20));
+        StringRootFree((gcroot<string>*)((nint)app + 4));
+        FormRootFree((gcroot<DaisyFarm.Form1>*)app);
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ internal partial class Module1
             return proj != null;
         }
         switch (MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)),
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)),
   string.Format("プロジェクト「{0}」を保存しますか？", GetProjectName(proj)),
   "DAISY Farm",
   MessageBoxButtons.YesNoCancel,

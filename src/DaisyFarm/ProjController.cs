@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace DaisyFarm
 {
-    // +0 ae view root; +4 AppController* owner; +8/+12/+16 z file path, folder, name;
+    // +0 gcroot view; +4 AppController* owner; +8/+12/+16 gcroot file path, folder, name;
     // +20 DaisyFarmProj*; +24 Log*; +28 WString* log path; +32/+33/+34 span flags; +36 SyntaxType;
     // +40 Encoding.
     [StructLayout(LayoutKind.Sequential, Size = 44)]
@@ -22,11 +22,11 @@ internal partial class Module1
         path = Path.GetFullPath(path);
         string folder = Path.GetDirectoryName(path);
         string name = Path.GetFileNameWithoutExtension(path);
-        ViewRootInit((ae*)proj);
+        ViewRootInit((gcroot<DaisyFarm.ProjectView>*)proj);
         *(DaisyFarm.AppController**)((nint)proj + 4) = app;
-        StringRootAssign(StringRootInit((z*)((nint)proj + 8)), path);
-        StringRootAssign(StringRootInit((z*)((nint)proj + 12)), folder);
-        StringRootAssign(StringRootInit((z*)((nint)proj + 16)), name);
+        StringRootAssign(StringRootInit((gcroot<string>*)((nint)proj + 8)), path);
+        StringRootAssign(StringRootInit((gcroot<string>*)((nint)proj + 12)), folder);
+        StringRootAssign(StringRootInit((gcroot<string>*)((nint)proj + 16)), name);
         LorlalorWa.DaisyFarmProj* project = DaisyFarmProjInit((LorlalorWa.DaisyFarmProj*)@new(28u));
         // Texts and images inside the project folder are listed relative to it.
         sbyte* basePath = ToNativeUtf8(folder);
@@ -52,10 +52,10 @@ internal partial class Module1
         {
             view.detachProjController();
         }
-        ViewRootFree((ae*)proj);
-        StringRootFree((z*)((nint)proj + 8));
-        StringRootFree((z*)((nint)proj + 12));
-        StringRootFree((z*)((nint)proj + 16));
+        ViewRootFree((gcroot<DaisyFarm.ProjectView>*)proj);
+        StringRootFree((gcroot<string>*)((nint)proj + 8));
+        StringRootFree((gcroot<string>*)((nint)proj + 12));
+        StringRootFree((gcroot<string>*)((nint)proj + 16));
     }
 
     /// <summary>
@@ -105,7 +105,7 @@ internal partial class Module1
 
     internal static unsafe DaisyFarm.Form1 ProjOwnerForm(DaisyFarm.ProjController* proj)
     {
-        return FormRootGet(*(y**)((nint)proj + 4));
+        return FormRootGet(*(gcroot<DaisyFarm.Form1>**)((nint)proj + 4));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -161,7 +161,7 @@ internal partial class Module1
         if (status != LorlalorWa.DaisyFarmProj.ReadStatus.Success)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((y*)app)),
+  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)),
   (status == LorlalorWa.DaisyFarmProj.ReadStatus.OpenError ? "プロジェクトファイルが開けません。\n" : "プロジェクトファイルの形式が正しくありません。\n") + path,
   "DAISY Farm",
   MessageBoxButtons.OK,

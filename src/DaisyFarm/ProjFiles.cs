@@ -130,7 +130,7 @@ internal partial class Module1
         {
             return false;
         }
-        StringRootAssign((z*)((nint)app + 20), dialog.FileName);
+        StringRootAssign((gcroot<string>*)((nint)app + 20), dialog.FileName);
         SaveAppSettings(app);
         return true;
     }

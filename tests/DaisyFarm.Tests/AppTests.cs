@@ -14,7 +14,7 @@ namespace DaisyFarm.Tests
             Ui.Run(() =>
             {
                 Assert.True(Module1.IsReady(Ui.App));
-                string folder = Module1.StringRootGet((z*)((nint)Ui.App + 4));
+                string folder = Module1.StringRootGet((gcroot<string>*)((nint)Ui.App + 4));
                 Assert.True(File.Exists(Path.Combine(folder, "jp_help_pc.html")));
                 Assert.True(File.Exists(Path.Combine(folder, "index.html")));
                 Assert.True(Ui.MainForm.IsMdiContainer);

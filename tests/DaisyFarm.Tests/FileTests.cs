@@ -55,14 +55,14 @@ namespace DaisyFarm.Tests
                 string record = Path.Combine(folder, "record");
                 File.WriteAllText(editor, "#!/bin/sh\necho \"$1\" > '" + record + "'\n");
                 System.Diagnostics.Process.Start("chmod", "+x " + editor).WaitForExit();
-                Module1.StringRootAssign((z*)((nint)Ui.App + 20), editor);
+                Module1.StringRootAssign((gcroot<string>*)((nint)Ui.App + 20), editor);
                 ProjController* proj = Module1.CreateProject(Ui.App, Path.Combine(folder, "p.dfp"));
                 Module1.rt(proj, Path.Combine(folder, "本文.txt"));
                 SelectTab(1);
                 List(1).SelectedIndex = 0;
                 Module1.EditFileCommand(Ui.App);
                 for (int wait = 0; wait < 100 && !File.Exists(record); wait++) System.Threading.Thread.Sleep(50);
-                Module1.StringRootAssign((z*)((nint)Ui.App + 20), null);
+                Module1.StringRootAssign((gcroot<string>*)((nint)Ui.App + 20), null);
                 Assert.Equal(Path.Combine(folder, "本文.txt"), File.ReadAllText(record).Trim());
                 Ui.CloseAll();
             });

@@ -90,7 +90,7 @@ namespace DaisyFarm.Tests
             }
         }
 
-        internal static Form1 MainForm => Module1.FormRootGet((y*)App);
+        internal static Form1 MainForm => Module1.FormRootGet((gcroot<DaisyFarm.Form1>*)App);
 
         internal static string NewFolder()
         {
