@@ -837,7 +837,7 @@ internal partial class Module1
 
     internal static unsafe void* DeleteProjController(DaisyFarm.ProjController* proj, uint flags)
     {
-        rp(proj);
+        ProjControllerFree(proj);
         if ((flags & 1u) != 0u)
         {
             delete((void*)proj);
@@ -870,7 +870,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool CloseProject(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
-        return nk(app, get_menu_status, true);
+        return CloseActiveProject(app, get_menu_status, true);
     }
 
     internal static unsafe DaisyFarm.ProjController* GetActiveProjController(DaisyFarm.AppController* app)
@@ -896,7 +896,7 @@ internal partial class Module1
         {
             return false;
         }
-        return rs(proj, get_menu_status);
+        return ProjSave(proj, get_menu_status);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -922,7 +922,7 @@ internal partial class Module1
         {
             return false;
         }
-        return ru(proj, get_menu_status);
+        return ProjEditTextFile(proj, get_menu_status);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -935,7 +935,7 @@ internal partial class Module1
         {
             return false;
         }
-        return rv(proj, get_menu_status);
+        return ProjRemoveTextFile(proj, get_menu_status);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -948,7 +948,7 @@ internal partial class Module1
         {
             return false;
         }
-        return sc(proj, get_menu_status);
+        return ProjPreview(proj, get_menu_status);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -974,7 +974,7 @@ internal partial class Module1
         {
             return false;
         }
-        return ry(proj, get_menu_status);
+        return ProjEditImageFile(proj, get_menu_status);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -987,7 +987,7 @@ internal partial class Module1
         {
             return false;
         }
-        return rz(proj, get_menu_status);
+        return ProjRemoveImageFile(proj, get_menu_status);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1000,7 +1000,7 @@ internal partial class Module1
         {
             return false;
         }
-        return sa(proj, get_menu_status);
+        return ProjConvert(proj, get_menu_status);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1143,7 +1143,7 @@ internal partial class Module1
             return true;
         }
         string message;
-        string build = new string(oc());
+        string build = new string(GetBuildLabel());
         message = string.Format(
   "DAISY Farm Version 1.1.1\n\nビルド: {0}\n\nWebAsmエンジン Copyright 2005-2013 (C) エグザンプル工房\nPresented by エグザンプル財団", 
   (object)build);
@@ -1727,7 +1727,7 @@ internal partial class Module1
         // 28 bytes is the AppController size. Its fields are read at byte offsets up to 24 (4, 20
         // and 24 are used below).
         DaisyFarm.AppController* memory = (DaisyFarm.AppController*)@new(28u);
-        // The constructed flag frees the raw memory only when nd throws. A null allocation passes
+        // The constructed flag frees the raw memory only when AppControllerInit throws. A null allocation passes
         // a null app on to the form instead of failing.
         bool constructed = false;
         DaisyFarm.AppController* app;
@@ -1735,7 +1735,7 @@ internal partial class Module1
         {
             if (memory != null)
             {
-                app = nd(memory);
+                app = AppControllerInit(memory);
                 constructed = true;
             }
             else
@@ -1753,10 +1753,10 @@ internal partial class Module1
         }
         Application.Run(
   (Form)new DaisyFarm.Form1(app));
-        // Teardown runs ne and then delete, in that order, and only for a non-null app.
+        // Teardown runs AppControllerFree and then delete, in that order, and only for a non-null app.
         if (app != null)
         {
-            ne(app);
+            AppControllerFree(app);
             delete((void*)app);
         }
         EngineShutdown();
@@ -1765,7 +1765,7 @@ internal partial class Module1
 
     internal static unsafe void* DeleteAppController(DaisyFarm.AppController* app, uint flags)
     {
-        ne(app);
+        AppControllerFree(app);
         if ((flags & 1u) != 0u)
         {
             delete((void*)app);
@@ -1853,7 +1853,7 @@ internal partial class Module1
         if (dialog.ShowDialog() == DialogResult.OK)
         {
             string fileName = dialog.FileName;
-            rt(proj, fileName);
+            ProjAddText(proj, fileName);
             return true;
         }
         return false;
@@ -1872,7 +1872,7 @@ internal partial class Module1
         if (dialog.ShowDialog() == DialogResult.OK)
         {
             string fileName = dialog.FileName;
-            rx(proj, fileName);
+            ProjAddImage(proj, fileName);
         }
         return true;
     }
@@ -1979,7 +1979,7 @@ internal partial class Module1
     {
         // The owning app controller pointer is stored at offset 4. Closing from the project passes
         // false for both flags.
-        return nk(*(DaisyFarm.AppController**)((nint)proj + 4), false, false);
+        return CloseActiveProject(*(DaisyFarm.AppController**)((nint)proj + 4), false, false);
     }
 
     internal static unsafe void ProjSkipCloseCheck(DaisyFarm.ProjController* proj)
@@ -2299,7 +2299,7 @@ internal partial class Module1
         {
             if (sinkMemory != null)
             {
-                sink = vi(sinkMemory, (CCC.OFlow*)spooler);
+                sink = LogSinkInit(sinkMemory, (CCC.OFlow*)spooler);
                 sinkBuilt = true;
             }
             else

@@ -75,7 +75,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe CCC.LogSink* vi(CCC.LogSink* sink, CCC.OFlow* output)
+    internal static unsafe CCC.LogSink* LogSinkInit(CCC.LogSink* sink, CCC.OFlow* output)
     {
         *(delegate*<CCC.OFlow*, byte*, uint, void>*)sink = &SinkWrite;
         *(CCC.OFlow**)((nint)sink + 4) = output;

@@ -13,7 +13,7 @@ internal partial class Module1
 {
     private static unsafe sbyte* buildLabel;
 
-    internal static unsafe DaisyFarm.AppController* nd(DaisyFarm.AppController* app)
+    internal static unsafe DaisyFarm.AppController* AppControllerInit(DaisyFarm.AppController* app)
     {
         FormRootInit((gcroot<DaisyFarm.Form1>*)app);
         StringRootInit((gcroot<string>*)((nint)app + 4));
@@ -25,7 +25,7 @@ internal partial class Module1
         return app;
     }
 
-    internal static unsafe void ne(DaisyFarm.AppController* app)
+    internal static unsafe void AppControllerFree(DaisyFarm.AppController* app)
     {
         SaveAppSettings(app);
         *(byte*)((nint)app + 24) = 0;
@@ -40,7 +40,7 @@ internal partial class Module1
     /// comes from the view's close check and the view closes itself.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool nk(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status, [MarshalAs(UnmanagedType.U1)] bool closeView)
+    internal static unsafe bool CloseActiveProject(DaisyFarm.AppController* app, [MarshalAs(UnmanagedType.U1)] bool get_menu_status, [MarshalAs(UnmanagedType.U1)] bool closeView)
     {
         DaisyFarm.ProjController* proj = GetActiveProjController(app);
         if (proj == null || get_menu_status)
@@ -56,7 +56,7 @@ internal partial class Module1
   MessageBoxDefaultButton.Button1))
         {
             case DialogResult.Yes:
-                rs(proj, false);
+                ProjSave(proj, false);
                 break;
             case DialogResult.No:
                 break;
@@ -73,7 +73,7 @@ internal partial class Module1
         return true;
     }
 
-    internal static unsafe sbyte* oc()
+    internal static unsafe sbyte* GetBuildLabel()
     {
         // The build label is the write time of the executable, made once and kept.
         if (buildLabel == null)

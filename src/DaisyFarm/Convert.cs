@@ -8,7 +8,7 @@ internal partial class Module1
     /// Converts the project into daisy3book/ in its folder, logging to the project's log file.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool sa(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
+    internal static unsafe bool ProjConvert(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
         LorlalorWa.DaisyFarmProj* project = ProjProject(proj);
         if (get_menu_status)
@@ -80,7 +80,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool sc(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
+    internal static unsafe bool ProjPreview(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
         string book = Path.Combine(GetProjectDirectory(proj), "daisy3book", "book.xml");
         if (get_menu_status)

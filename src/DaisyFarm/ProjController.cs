@@ -40,7 +40,7 @@ internal partial class Module1
         return proj;
     }
 
-    internal static unsafe void rp(DaisyFarm.ProjController* proj)
+    internal static unsafe void ProjControllerFree(DaisyFarm.ProjController* proj)
     {
         DeleteDaisyFarmProj(*(LorlalorWa.DaisyFarmProj**)((nint)proj + 20), 1u);
         DeleteLog(proj);
@@ -109,7 +109,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool rs(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
+    internal static unsafe bool ProjSave(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
         if (get_menu_status)
         {
@@ -143,7 +143,7 @@ internal partial class Module1
     internal static unsafe DaisyFarm.ProjController* CreateProject(DaisyFarm.AppController* app, string path)
     {
         DaisyFarm.ProjController* proj = ProjControllerInit((DaisyFarm.ProjController*)@new(44u), app, path);
-        if (!rs(proj, false))
+        if (!ProjSave(proj, false))
         {
             DeleteProjController(proj, 1u);
             return null;

@@ -57,18 +57,18 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void rt(DaisyFarm.ProjController* proj, string path)
+    internal static unsafe void ProjAddText(DaisyFarm.ProjController* proj, string path)
     {
         ProjAddEntry(proj, path, false);
     }
 
-    internal static unsafe void rx(DaisyFarm.ProjController* proj, string path)
+    internal static unsafe void ProjAddImage(DaisyFarm.ProjController* proj, string path)
     {
         ProjAddEntry(proj, path, true);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ru(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
+    internal static unsafe bool ProjEditTextFile(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
         CCC.JsonString* entry = DaisyFarmProjTextAt(ProjProject(proj), GetProjectView(proj).selectedTextIndex());
         if (entry == null || get_menu_status)
@@ -79,7 +79,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ry(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
+    internal static unsafe bool ProjEditImageFile(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
         CCC.JsonString* entry = DaisyFarmProjImageAt(ProjProject(proj), GetProjectView(proj).selectedImageIndex());
         if (entry == null || get_menu_status)
@@ -105,13 +105,13 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool rv(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
+    internal static unsafe bool ProjRemoveTextFile(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
         return ProjRemoveEntry(proj, get_menu_status, false);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool rz(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
+    internal static unsafe bool ProjRemoveImageFile(DaisyFarm.ProjController* proj, [MarshalAs(UnmanagedType.U1)] bool get_menu_status)
     {
         return ProjRemoveEntry(proj, get_menu_status, true);
     }

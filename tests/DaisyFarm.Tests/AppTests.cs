@@ -47,7 +47,7 @@ namespace DaisyFarm.Tests
         {
             Ui.Run(() =>
             {
-                AppController* app = Module1.nd((AppController*)Module1.@new(28u));
+                AppController* app = Module1.AppControllerInit((AppController*)Module1.@new(28u));
                 Form1 form = new Form1(app);
                 form.Show();
                 Ui.Answer("Cancel");
@@ -66,7 +66,7 @@ namespace DaisyFarm.Tests
         {
             Ui.Run(() =>
             {
-                string label = new string(Module1.oc());
+                string label = new string(Module1.GetBuildLabel());
                 Assert.Equal(File.GetLastWriteTime(typeof(Module1).Assembly.Location).ToString("yyyy/MM/dd HH:mm:ss"), label);
                 Assert.True(Module1.ShowVersion(Ui.App, false));
                 Assert.Contains(Ui.Shown, text => text.Contains("ビルド: " + label));

@@ -37,9 +37,9 @@ namespace DaisyFarm.Tests
             File.WriteAllBytes(Path.Combine(folder, "one.txt"), Encoding.GetEncoding(932).GetBytes("# 第一章\r\n吾輩は猫である。名前はまだ無い。\r\n"));
             File.WriteAllText(Path.Combine(folder, "two.txt"), "## 第一節\n[pic.jpg]\nどこで生れたか、とんと見当がつかぬ，何でも\n# 第二章\n", new UTF8Encoding(false));
             if (image) File.WriteAllBytes(Path.Combine(folder, "pic.jpg"), new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
-            Module1.rt(proj, Path.Combine(folder, "one.txt"));
-            Module1.rt(proj, Path.Combine(folder, "two.txt"));
-            Module1.rx(proj, Path.Combine(folder, "pic.jpg"));
+            Module1.ProjAddText(proj, Path.Combine(folder, "one.txt"));
+            Module1.ProjAddText(proj, Path.Combine(folder, "two.txt"));
+            Module1.ProjAddImage(proj, Path.Combine(folder, "pic.jpg"));
             Module1.SetSpanTen(proj, true);
             Module1.SetSpanPeriod(proj, true);
             Module1.SetSpanComma(proj, true);

@@ -27,10 +27,10 @@ namespace DaisyFarm.Tests
                 ProjController* proj = Module1.CreateProject(Ui.App, Path.Combine(folder, "p.dfp"));
                 string inside = Path.Combine(folder, "one.txt");
                 File.WriteAllText(inside, "x");
-                Module1.rt(proj, inside);
-                Module1.rt(proj, "/tmp/two.txt");
-                Module1.rt(proj, Path.Combine(folder, "three.txt"));
-                Module1.rt(proj, inside);
+                Module1.ProjAddText(proj, inside);
+                Module1.ProjAddText(proj, "/tmp/two.txt");
+                Module1.ProjAddText(proj, Path.Combine(folder, "three.txt"));
+                Module1.ProjAddText(proj, inside);
                 Assert.Contains(Ui.Shown, text => text.Contains("既に追加されています。"));
                 Assert.Equal(new[] { "one.txt", "/tmp/two.txt", "three.txt" }, List(1).Items.Cast<string>());
                 SelectTab(1);
@@ -57,7 +57,7 @@ namespace DaisyFarm.Tests
                 System.Diagnostics.Process.Start("chmod", "+x " + editor).WaitForExit();
                 Module1.StringRootAssign((gcroot<string>*)((nint)Ui.App + 20), editor);
                 ProjController* proj = Module1.CreateProject(Ui.App, Path.Combine(folder, "p.dfp"));
-                Module1.rt(proj, Path.Combine(folder, "本文.txt"));
+                Module1.ProjAddText(proj, Path.Combine(folder, "本文.txt"));
                 SelectTab(1);
                 List(1).SelectedIndex = 0;
                 Module1.EditFileCommand(Ui.App);
@@ -76,8 +76,8 @@ namespace DaisyFarm.Tests
                 string folder = Ui.NewFolder();
                 ProjController* proj = Module1.CreateProject(Ui.App, Path.Combine(folder, "p.dfp"));
                 SelectTab(2);
-                Module1.rx(proj, Path.Combine(folder, "a.jpg"));
-                Module1.rx(proj, Path.Combine(folder, "b.gif"));
+                Module1.ProjAddImage(proj, Path.Combine(folder, "a.jpg"));
+                Module1.ProjAddImage(proj, Path.Combine(folder, "b.gif"));
                 Assert.Equal(new[] { "a.jpg", "b.gif" }, List(2).Items.Cast<string>());
                 Assert.False(Module1.EditImageFile(Ui.App, true));
                 List(2).SelectedIndex = 0;

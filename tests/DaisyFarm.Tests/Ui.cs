@@ -26,7 +26,7 @@ namespace DaisyFarm.Tests
             Thread thread = new Thread(() =>
             {
                 Module1.EngineStartup();
-                App = Module1.nd((AppController*)Module1.@new(28u));
+                App = Module1.AppControllerInit((AppController*)Module1.@new(28u));
                 Form1 form = new Form1(App);
                 form.Show();
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
