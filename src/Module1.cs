@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 using System.Windows.Forms;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -14,22 +14,22 @@ internal partial class Module1
     internal static int moduleUninitialized;
 
     [FixedAddressValueType]
-    internal static b.Progress.State initializedVtables;
+    internal static Progress.State initializedVtables;
 
     [FixedAddressValueType]
     internal static bool isDefaultDomain;
 
     [FixedAddressValueType]
-    internal static b.Progress.State initializedNative;
+    internal static Progress.State initializedNative;
 
     [FixedAddressValueType]
     internal static int moduleInitialized;
 
     [FixedAddressValueType]
-    internal static b.Progress.State initializedPerProcess;
+    internal static Progress.State initializedPerProcess;
 
     [FixedAddressValueType]
-    internal static b.Progress.State initializedPerAppDomain;
+    internal static Progress.State initializedPerAppDomain;
 
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
@@ -2548,22 +2548,22 @@ internal partial class Module1
 
     internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
     {
-        throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new b.ModuleLoadException(errorMessage);
+        throw new ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException)
     {
-        throw new b.ModuleLoadException(errorMessage, innerException);
+        throw new ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterModuleUninitializer(EventHandler handler)
     {
-        b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [SecuritySafeCritical]
@@ -2589,9 +2589,9 @@ internal partial class Module1
     internal static bool NeedsInitialization()
     {
         int result;
-        // Initialization is needed when wm() holds and lp is not yet set, or when wn() holds, lr
-        // is not set and the native startup state is still at its default.
-        if (wm() && !lp || wn() && !lr && __native_startup_state == default(__enative_startup_state))
+        // Initialization is needed when there is per-process work not yet done, or native work
+        // not yet done while the native startup state is still at its default.
+        if (DefaultDomainHasPerProcess() && !defaultDomainInitializedPerProcess || DefaultDomainHasNative() && !defaultDomainInitializedNative && __native_startup_state == default(__enative_startup_state))
         {
             result = 1;
         }
@@ -2605,7 +2605,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsModuleReady()
     {
-        return lq;
+        return moduleReady;
     }
 
     internal static void ResetModuleInitialized()
@@ -2625,35 +2625,35 @@ internal partial class Module1
 
     internal static void ResetInitializedPerProcess()
     {
-        initializedPerProcess = default(b.Progress.State);
+        initializedPerProcess = default(Progress.State);
     }
 
     internal static void ResetInitializedNative()
     {
-        initializedNative = default(b.Progress.State);
+        initializedNative = default(Progress.State);
     }
 
     internal static void ResetInitializedPerAppDomain()
     {
-        initializedPerAppDomain = default(b.Progress.State);
+        initializedPerAppDomain = default(Progress.State);
     }
 
     internal static void ResetInitializedVtables()
     {
-        initializedVtables = default(b.Progress.State);
+        initializedVtables = default(Progress.State);
     }
 
     [SecurityCritical]
-    internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* support)
+    internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* support)
     {
         // The message is set before the step runs, so a failure reports this stage.
         StringRootAssign((gcroot<string>*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        wq();
+        InitializeDefaultDomain();
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* support)
+    internal static unsafe void RegisterUnloadEvents(LanguageSupport* support)
     {
         StringRootAssign((gcroot<string>*)support, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(DomainUnload));
@@ -2668,17 +2668,17 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int DefaultDomainExit(void* cookie)
     {
-        // lp and lr are cleared so a later load in the default domain can initialize again. The C
-        // runtime is shut down only if ma shows it was started here.
+        // Both initialized flags are cleared so a later load in the default domain can initialize
+        // again. The C runtime is shut down only if it was started here.
         _exit_callback();
-        lp = false;
-        if (ma)
+        defaultDomainInitializedPerProcess = false;
+        if (defaultDomainInitializedNativeFromCctor)
         {
             _cexit();
             __native_startup_state = default(__enative_startup_state);
-            ma = false;
+            defaultDomainInitializedNativeFromCctor = false;
         }
-        lr = false;
+        defaultDomainInitializedNative = false;
         return 0;
     }
 
@@ -2692,11 +2692,11 @@ internal partial class Module1
         {
             // The domain counter is decremented before the exit callbacks run, but the last-domain
             // work runs only after them.
-            bool lastDomain = Interlocked.Decrement(ref ls) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallback();
             if (lastDomain)
             {
-                xh();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -2704,17 +2704,17 @@ internal partial class Module1
     [SecurityCritical]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [DebuggerStepThrough]
-    internal static unsafe void CleanupOnFailure(b.LanguageSupport* support, System.Exception innerException)
+    internal static unsafe void CleanupOnFailure(LanguageSupport* support, System.Exception innerException)
     {
         try
         {
             // The same order as a normal unload. Any failure here is wrapped together with the
             // original load failure, so neither exception is lost.
-            bool lastDomain = Interlocked.Decrement(ref ls) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallback();
             if (lastDomain)
             {
-                xh();
+                UninitializeDefaultDomain();
             }
         }
         catch (System.Exception exception)
@@ -2728,14 +2728,14 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal static unsafe b.LanguageSupport* LanguageSupportInit(b.LanguageSupport* support)
+    internal static unsafe LanguageSupport* LanguageSupportInit(LanguageSupport* support)
     {
         StringRootInit((gcroot<string>*)support);
         return support;
     }
 
     [SecurityCritical]
-    internal static unsafe void LanguageSupportFree(b.LanguageSupport* support)
+    internal static unsafe void LanguageSupportFree(LanguageSupport* support)
     {
         StringRootFree((gcroot<string>*)support);
     }
@@ -2743,7 +2743,7 @@ internal partial class Module1
     [SecurityCritical]
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static unsafe void LanguageSupportInitialize(b.LanguageSupport* support)
+    internal static unsafe void LanguageSupportInitialize(LanguageSupport* support)
     {
         bool counted = false;
         RuntimeHelpers.PrepareConstrainedRegions();
@@ -2761,10 +2761,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref ls);
+                Interlocked.Increment(ref domainCount);
                 counted = true;
             }
-            xe(support);
+            LanguageSupportInitializeCore(support);
         }
         catch (System.Exception exception)
         {
@@ -2807,7 +2807,7 @@ internal partial class Module1
         // The stored handle is cleared before the new object is set, so a stale handle is never
         // reused.
         lockHandle = null;
-        xq(value);
+        _lock_Set(value);
     }
 
     [SecuritySafeCritical]
@@ -2816,7 +2816,7 @@ internal partial class Module1
     internal static bool LockExists()
     {
         int result;
-        if (xr() == null)
+        if (_lock_Get() == null)
         {
             result = 0;
         }
@@ -2849,7 +2849,7 @@ internal partial class Module1
         lockRefCount = lockRefCount - 1;
         if (lockRefCount == 0)
         {
-            xs();
+            _lock_Destruct();
         }
     }
 
@@ -2857,14 +2857,14 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void EnterLock()
     {
-        Monitor.Enter(xr());
+        Monitor.Enter(_lock_Get());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(xr());
+        Monitor.Exit(_lock_Get());
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -3048,10 +3048,10 @@ internal partial class Module1
             // 128 bytes hold 32 four-byte entries, which matches the initial count of 32. The two
             // values must change together.
             IntPtr buffer = Marshal.AllocHGlobal(128);
-            mf = (delegate*<void>*)EncodePointer(buffer.ToPointer());
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(buffer.ToPointer());
             // Begin equal to end means an empty list.
-            mg = mf;
-            me = 32u;
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;
@@ -3077,7 +3077,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetThisModuleHandle()
     {
-        return typeof(b.ThisModule).Module.ModuleHandle;
+        return typeof(ThisModule).Module.ModuleHandle;
     }
 
     [DebuggerStepThrough]

@@ -1,9 +1,10 @@
-// Stand-in for the C++/CLI runtime support (namespace b) and the msclr gcroot storage that the
-// compiler linked into the original program: only the members that Module1 names.
+// Stand-in for the C++/CLI runtime support (namespace CrtImplementationDetails) and the msclr
+// gcroot storage that the compiler linked into the original program: only the members that
+// Module1 names.
 using System;
 using System.Runtime.InteropServices;
 
-namespace b
+namespace CrtImplementationDetails
 {
     internal static class Progress
     {

@@ -18,34 +18,34 @@ internal enum __enative_startup_state { __uninitialized, __initializing, __initi
 
 internal partial class Module1
 {
-    internal static bool lp;
-    internal static bool lq;
-    internal static bool lr;
-    internal static int ls;
-    internal static bool ma;
-    internal static uint me;
-    internal static unsafe delegate*<void>* mf;
-    internal static unsafe delegate*<void>* mg;
+    internal static bool defaultDomainInitializedPerProcess;
+    internal static bool moduleReady;
+    internal static bool defaultDomainInitializedNative;
+    internal static int domainCount;
+    internal static bool defaultDomainInitializedNativeFromCctor;
+    internal static uint __exit_list_size;
+    internal static unsafe delegate*<void>* __onexitbegin_m;
+    internal static unsafe delegate*<void>* __onexitend_m;
     internal static uint __native_dllmain_reason = uint.MaxValue;
     internal static uint __native_vcclrit_reason = uint.MaxValue;
     internal static __enative_startup_state __native_startup_state;
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern bool wm();
+    internal static extern bool DefaultDomainHasPerProcess();
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern bool wn();
+    internal static extern bool DefaultDomainHasNative();
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void wq();
+    internal static extern void InitializeDefaultDomain();
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern unsafe void xe(b.LanguageSupport* support);
+    internal static extern unsafe void LanguageSupportInitializeCore(CrtImplementationDetails.LanguageSupport* support);
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void xh();
+    internal static extern void UninitializeDefaultDomain();
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void xq(object value);
+    internal static extern void _lock_Set(object value);
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern object xr();
+    internal static extern object _lock_Get();
     [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void xs();
+    internal static extern void _lock_Destruct();
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern void _exit_callback();
     [MethodImpl(MethodImplOptions.Unmanaged)]
