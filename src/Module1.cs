@@ -728,13 +728,13 @@ internal partial class Module1
     internal static unsafe bool IsJsonString(CCC.JsonValue* value)
     {
         // The value kind is the int at offset 4: 3 is treated as a string and 4 as null.
-        return ((*(int*)((nint)value + 4) == 3) ? ((byte)1) : ((byte)0)) != 0;
+        return *(int*)((nint)value + 4) == 3;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsJsonNull(CCC.JsonValue* value)
     {
-        return ((*(int*)((nint)value + 4) == 4) ? ((byte)1) : ((byte)0)) != 0;
+        return *(int*)((nint)value + 4) == 4;
     }
 
     internal static unsafe void AppSetForm(DaisyFarm.AppController* app, DaisyFarm.Form1 form)
@@ -826,13 +826,13 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool ConfirmExit(DaisyFarm.AppController* app)
     {
-        return ((MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+        return MessageBox.Show(
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "終了しますか？", 
   "DAISY Farm", 
   MessageBoxButtons.OKCancel, 
   MessageBoxIcon.Asterisk, 
-  MessageBoxDefaultButton.Button1) == DialogResult.OK) ? ((byte)1) : ((byte)0)) != 0;
+  MessageBoxDefaultButton.Button1) == DialogResult.OK;
     }
 
     internal static unsafe void* DeleteProjController(DaisyFarm.ProjController* proj, uint flags)
@@ -840,9 +840,9 @@ internal partial class Module1
         ProjControllerFree(proj);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)proj);
+            delete(proj);
         }
-        return (void*)proj;
+        return proj;
     }
 
     internal static unsafe void OpenProjectView(DaisyFarm.AppController* app, DaisyFarm.ProjController* proj)
@@ -851,7 +851,7 @@ internal partial class Module1
         // from Show can find it.
         DaisyFarm.ProjectView view = new DaisyFarm.ProjectView(proj);
         ViewRootAssign((gcroot<DaisyFarm.ProjectView>*)proj, view);
-        view.MdiParent = (Form)FormRootGet((gcroot<DaisyFarm.Form1>*)app);
+        view.MdiParent = FormRootGet((gcroot<DaisyFarm.Form1>*)app);
         view.Show();
     }
 
@@ -1060,7 +1060,7 @@ internal partial class Module1
         }
         try
         {
-            key.SetValue("TextEditor", (object)StringRootGet((gcroot<string>*)((nint)app + 20)));
+            key.SetValue("TextEditor", StringRootGet((gcroot<string>*)((nint)app + 20)));
         }
         catch (System.Exception)
         {
@@ -1094,7 +1094,7 @@ internal partial class Module1
         catch (System.ComponentModel.Win32Exception)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "ヘルプファイル(jp_help_pc.html)が開けません。", 
   "エラー: ヘルプ", 
   MessageBoxButtons.OK, 
@@ -1125,7 +1125,7 @@ internal partial class Module1
         catch (System.ComponentModel.Win32Exception)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "ヘルプ目次ファイル(index.html)が開けません。", 
   "エラー: ヘルプ目次ファイル", 
   MessageBoxButtons.OK, 
@@ -1146,9 +1146,9 @@ internal partial class Module1
         string build = new string(GetBuildLabel());
         message = string.Format(
   "DAISY Farm Version 1.1.1\n\nビルド: {0}\n\nWebAsmエンジン Copyright 2005-2013 (C) エグザンプル工房\nPresented by エグザンプル財団", 
-  (object)build);
+  build);
         MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   message, 
   "バージョン情報", 
   MessageBoxButtons.OK, 
@@ -1165,7 +1165,7 @@ internal partial class Module1
         if (view == null || (proj = view.getProjController()) == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1191,7 +1191,7 @@ internal partial class Module1
                 default:
                 {
                     MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "テキストファイルもしくは画像ファイルのタブを選択してください", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1211,7 +1211,7 @@ internal partial class Module1
         if (view == null || (proj = view.getProjController()) == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1235,7 +1235,7 @@ internal partial class Module1
                 default:
                 {
                     MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "テキストファイルもしくは画像ファイルのタブを選択してください", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1255,7 +1255,7 @@ internal partial class Module1
         if (view == null || (proj = view.getProjController()) == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1279,7 +1279,7 @@ internal partial class Module1
                 default:
                 {
                     MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "テキストファイルもしくは画像ファイルのタブを選択してください", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1298,7 +1298,7 @@ internal partial class Module1
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1318,7 +1318,7 @@ internal partial class Module1
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1338,7 +1338,7 @@ internal partial class Module1
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1358,7 +1358,7 @@ internal partial class Module1
         if (view == null || view.getProjController() == null)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)), 
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app), 
   "プロジェクトがありません。", 
   "DAISY Farm", 
   MessageBoxButtons.OK, 
@@ -1382,7 +1382,7 @@ internal partial class Module1
     {
         // A handle is allocated even for a null target so Assign can later retarget it without
         // allocating again.
-        IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
+        IntPtr handle = (IntPtr)GCHandle.Alloc(null);
         *(int*)root = (int)handle.ToPointer();
         return root;
     }
@@ -1445,7 +1445,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe gcroot<string>* StringRootInit(gcroot<string>* root)
     {
-        IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
+        IntPtr handle = (IntPtr)GCHandle.Alloc(null);
         *(int*)root = (int)handle.ToPointer();
         return root;
     }
@@ -1748,16 +1748,16 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)memory);
+                delete(memory);
             }
         }
         Application.Run(
-  (Form)new DaisyFarm.Form1(app));
+  new DaisyFarm.Form1(app));
         // Teardown runs AppControllerFree and then delete, in that order, and only for a non-null app.
         if (app != null)
         {
             AppControllerFree(app);
-            delete((void*)app);
+            delete(app);
         }
         EngineShutdown();
         return 0;
@@ -1768,9 +1768,9 @@ internal partial class Module1
         AppControllerFree(app);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)app);
+            delete(app);
         }
-        return (void*)app;
+        return app;
     }
 
     internal static unsafe sbyte* strchr(sbyte* _Str, int _Ch)
@@ -1834,9 +1834,9 @@ internal partial class Module1
         DaisyFarmProjFree(project);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)project);
+            delete(project);
         }
-        return (void*)project;
+        return project;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1903,7 +1903,6 @@ internal partial class Module1
     internal static unsafe void ProjSaveSettings(DaisyFarm.ProjController* proj)
     {
         Microsoft.Win32.RegistryKey key;
-        int value; int comma; int period; int ten;
         Microsoft.Win32.RegistryKey root = Microsoft.Win32.Registry.CurrentUser;
         // The key is opened writable, or created if missing, because SetValue fails on a key
         // opened read-only.
@@ -1916,46 +1915,11 @@ internal partial class Module1
         // is closed either way.
         try
         {
-            int tenFlag;
-            if (*(byte*)((nint)proj + 32) == 0)
-            {
-                tenFlag = 0;
-            }
-            else
-            {
-                tenFlag = 1;
-            }
-            ten = tenFlag;
-            value = ten;
-            key.SetValue("SpanTenP", (object)ten);
-            int periodFlag;
-            if (*(byte*)((nint)proj + 33) == 0)
-            {
-                periodFlag = 0;
-            }
-            else
-            {
-                periodFlag = 1;
-            }
-            period = periodFlag;
-            value = period;
-            key.SetValue("SpanPeriodP", (object)period);
-            int commaFlag;
-            if (*(byte*)((nint)proj + 34) == 0)
-            {
-                commaFlag = 0;
-            }
-            else
-            {
-                commaFlag = 1;
-            }
-            comma = commaFlag;
-            value = comma;
-            key.SetValue("SpanCommaP", (object)comma);
-            value = *(int*)((nint)proj + 36);
-            key.SetValue("Syntax", (object)value);
-            value = *(int*)((nint)proj + 40);
-            key.SetValue("Encoding", (object)value);
+            key.SetValue("SpanTenP", *(byte*)((nint)proj + 32) == 0 ? 0 : 1);
+            key.SetValue("SpanPeriodP", *(byte*)((nint)proj + 33) == 0 ? 0 : 1);
+            key.SetValue("SpanCommaP", *(byte*)((nint)proj + 34) == 0 ? 0 : 1);
+            key.SetValue("Syntax", *(int*)((nint)proj + 36));
+            key.SetValue("Encoding", *(int*)((nint)proj + 40));
         }
         catch (System.Exception)
         {
@@ -1991,7 +1955,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe gcroot<DaisyFarm.ProjectView>* ViewRootInit(gcroot<DaisyFarm.ProjectView>* root)
     {
-        IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
+        IntPtr handle = (IntPtr)GCHandle.Alloc(null);
         *(int*)root = (int)handle.ToPointer();
         return root;
     }
@@ -2263,7 +2227,7 @@ internal partial class Module1
         {
             if (!outputBuilt)
             {
-                delete((void*)outputMemory);
+                delete(outputMemory);
             }
         }
         spoolerMemory = (CCC.Spooler*)@new(96u);
@@ -2287,7 +2251,7 @@ internal partial class Module1
         {
             if (!spoolerBuilt)
             {
-                delete((void*)spoolerMemory);
+                delete(spoolerMemory);
             }
         }
         LorlalorWa.Log* log;
@@ -2312,7 +2276,7 @@ internal partial class Module1
         {
             if (!sinkBuilt)
             {
-                delete((void*)sinkMemory);
+                delete(sinkMemory);
             }
         }
         logMemory = (LorlalorWa.Log*)@new(24u);
@@ -2336,7 +2300,7 @@ internal partial class Module1
         {
             if (!logBuilt)
             {
-                delete((void*)logMemory);
+                delete(logMemory);
             }
         }
         *(LorlalorWa.Log**)((nint)proj + 24) = log;
@@ -2353,7 +2317,7 @@ internal partial class Module1
         if (log != null)
         {
             LogFree(log);
-            delete((void*)log);
+            delete(log);
         }
         *(LorlalorWa.Log**)((nint)proj + 24) = null;
     }
@@ -2363,9 +2327,9 @@ internal partial class Module1
         LogFree(log);
         if ((flags & 1u) != 0u)
         {
-            delete((void*)log);
+            delete(log);
         }
-        return (void*)log;
+        return log;
     }
 
     /// <summary>
@@ -2433,7 +2397,7 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)memory);
+                delete(memory);
             }
         }
         index = 0;
@@ -2461,43 +2425,25 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsDllMainReasonSet()
     {
-        int result;
-        if (__native_dllmain_reason == uint.MaxValue)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return __native_dllmain_reason != uint.MaxValue;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsProcessAttach()
     {
-        return (byte)(__native_dllmain_reason == 1u ? 1 : 0) != 0;
+        return __native_dllmain_reason == 1u;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsProcessDetach()
     {
-        return (byte)(__native_dllmain_reason == 0u ? 1 : 0) != 0;
+        return __native_dllmain_reason == 0u;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsVcclritReasonSet()
     {
-        int result;
-        if (__native_vcclrit_reason == uint.MaxValue)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return __native_vcclrit_reason != uint.MaxValue;
     }
 
     /// <summary>
@@ -2508,42 +2454,15 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSafeToInitialize()
     {
-        int dllMainSet;
         if (__native_dllmain_reason == uint.MaxValue)
         {
-            dllMainSet = 0;
+            return true;
         }
-        else
-        {
-            dllMainSet = 1;
-        }
-        if ((byte)dllMainSet == 0)
+        if (__native_vcclrit_reason != uint.MaxValue)
         {
             return true;
         }
-        int vcclritSet;
-        if (__native_vcclrit_reason == uint.MaxValue)
-        {
-            vcclritSet = 0;
-        }
-        else
-        {
-            vcclritSet = 1;
-        }
-        if ((byte)vcclritSet != 0)
-        {
-            return true;
-        }
-        int result;
-        if ((byte)(__native_dllmain_reason == 1u ? 1 : 0) == 0 && (byte)(__native_dllmain_reason == 0u ? 1 : 0) == 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-        return (byte)result != 0;
+        return __native_dllmain_reason != 1u && __native_dllmain_reason != 0u;
     }
 
     internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
@@ -2580,7 +2499,7 @@ internal partial class Module1
     {
         // KeepAlive keeps the method from being empty. The return value 0 is what the callback
         // caller receives.
-        GC.KeepAlive((object)int.MaxValue);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -2588,18 +2507,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        int result;
         // Initialization is needed when there is per-process work not yet done, or native work
         // not yet done while the native startup state is still at its default.
-        if (DefaultDomainHasPerProcess() && !defaultDomainInitializedPerProcess || DefaultDomainHasNative() && !defaultDomainInitializedNative && __native_startup_state == default(__enative_startup_state))
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-        return (byte)result != 0;
+        return DefaultDomainHasPerProcess() && !defaultDomainInitializedPerProcess || DefaultDomainHasNative() && !defaultDomainInitializedNative && __native_startup_state == default(__enative_startup_state);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -2795,7 +2705,7 @@ internal partial class Module1
         if (lockHandle != null)
         {
             IntPtr pointer = new IntPtr(lockHandle);
-            return (ValueType)GCHandle.FromIntPtr(pointer);
+            return GCHandle.FromIntPtr(pointer);
         }
         return null;
     }
@@ -2815,16 +2725,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static bool LockExists()
     {
-        int result;
-        if (_lock_Get() == null)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return _lock_Get() != null;
     }
 
     [DebuggerStepThrough]
@@ -2919,7 +2820,6 @@ internal partial class Module1
     {
         // The exit list is only touched under the module lock; if the lock does not exist,
         // registration fails with -1 and nothing is stored.
-        bool expected = true;
         delegate*<void>* end; delegate*<void>* begin;
         uint size; uint bytes;
         int result;
@@ -2933,7 +2833,7 @@ internal partial class Module1
         {
             return -1;
         }
-        if (TryEnterLock() == expected)
+        if (TryEnterLock())
         {
             try
             {
@@ -3041,9 +2941,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool expected = true;
         int result = 0;
-        if (InitializeLock() == expected)
+        if (InitializeLock())
         {
             // 128 bytes hold 32 four-byte entries, which matches the initial count of 32. The two
             // values must change together.
@@ -3061,8 +2960,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool expected = true;
-        if (InitializeLock() == expected)
+        if (InitializeLock())
         {
             IntPtr buffer = Marshal.AllocHGlobal(128);
             // This is the same layout as the process-wide list, kept per application domain. It

@@ -116,7 +116,7 @@ internal partial class Module1
         CCC.String source, target;
         sbyte* chars = ToNativeUtf8(line + "\n");
         StringInit(&source, chars);
-        delete((void*)chars);
+        delete(chars);
         if (ConvertEncoding(*(CCC.CeId*)filter, *(CCC.CeId*)((nint)filter + 4), &source, &target))
         {
             FlowWrite(*(CCC.OFlow**)((nint)log + 20), (byte*)StringChars(&target), *(uint*)((nint)(&target) + 4));

@@ -51,7 +51,7 @@ internal partial class Module1
     {
         sbyte* chars = ToNativeUtf8(text);
         CCC.JsonValue* value = (CCC.JsonValue*)JsonStringInit((CCC.JsonString*)@new(12u), chars);
-        delete((void*)chars);
+        delete(chars);
         return value;
     }
 
@@ -62,7 +62,7 @@ internal partial class Module1
         if (kind == 3)
         {
             StringFree(JsonStringValue((CCC.JsonString*)value));
-            delete((void*)JsonStringValue((CCC.JsonString*)value));
+            delete(JsonStringValue((CCC.JsonString*)value));
         }
         else if (kind == 2 || kind == 5)
         {
@@ -90,7 +90,7 @@ internal partial class Module1
         if (value != null)
         {
             JsonValueFree(value);
-            delete((void*)value);
+            delete(value);
         }
     }
 
@@ -263,11 +263,11 @@ internal partial class Module1
                 {
                     sbyte* name = ToNativeUtf8(key);
                     JsonDictSet((CCC.JsonDict*)value, name, item);
-                    delete((void*)name);
+                    delete(name);
                 }
                 else
                 {
-                    ListAppend((CCC.InnerLinkList*)((nint)value + 8), (void*)item);
+                    ListAppend((CCC.InnerLinkList*)((nint)value + 8), item);
                 }
                 while (pos < text.Length && char.IsWhiteSpace(text[pos])) pos++;
             }

@@ -35,7 +35,7 @@ internal partial class Module1
     {
         sbyte* old = *(sbyte**)text;
         StringInit(text, source);
-        delete((void*)old);
+        delete(old);
     }
 
     // WString: +0 chars (zero-terminated UTF-16), +4 length, +8 capacity.
@@ -60,7 +60,7 @@ internal partial class Module1
             capacity = capacity * 2u;
             ushort* grown = (ushort*)@new(capacity * 2u);
             Buffer.MemoryCopy(buffer, grown, capacity * 2u, length * 2u);
-            delete((void*)buffer);
+            delete(buffer);
             buffer = grown;
             *(ushort**)text = buffer;
             *(uint*)((nint)text + 8) = capacity;

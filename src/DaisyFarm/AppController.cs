@@ -48,7 +48,7 @@ internal partial class Module1
             return proj != null;
         }
         switch (MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)),
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app),
   string.Format("プロジェクト「{0}」を保存しますか？", GetProjectName(proj)),
   "DAISY Farm",
   MessageBoxButtons.YesNoCancel,

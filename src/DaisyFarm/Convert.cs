@@ -35,10 +35,10 @@ internal partial class Module1
         ModelSetGenerator(model, LorlalorWa.GeneratorType.Daisy3);
         sbyte* path = ToNativeUtf8(Path.Combine(GetProjectDirectory(proj), "daisy3book"));
         ModelSetOutputPath(model, path);
-        delete((void*)path);
+        delete(path);
         path = ToNativeUtf8(GetProjectDirectory(proj));
         ModelSetImagePath(model, path);
-        delete((void*)path);
+        delete(path);
         bool ok = ModelSetMetadata(model, (CCC.JsonValue*)ProjMetadata(project));
         if (!ok)
         {
@@ -54,7 +54,7 @@ internal partial class Module1
             {
                 sbyte* mode = ToNativeString("rb");
                 _iobuf* file = fopen(path, mode);
-                delete((void*)mode);
+                delete(mode);
                 if (file != null)
                 {
                     encoding = DetectEncoding(CCC.CeId.SJIS, file);
@@ -67,11 +67,11 @@ internal partial class Module1
                 LogWrite(log, "エラー: テキストファイルが読めません: " + ProjEntryPath(proj, entry));
                 ok = false;
             }
-            delete((void*)path);
+            delete(path);
         }
         ok = ok && ModelGenerate(model, log);
         ModelFree(model);
-        delete((void*)model);
+        delete(model);
         DeleteLog(proj);
         MessageBox.Show(ProjOwnerForm(proj),
             ok ? "変換が終了しました。" : "変換できませんでした。ログファイルを見てください。\n" + FromWideString(*(CCC.WString**)((nint)proj + 28)),

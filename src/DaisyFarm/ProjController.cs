@@ -32,7 +32,7 @@ internal partial class Module1
         sbyte* basePath = ToNativeUtf8(folder);
         DaisyFarmProjSetTextBase(project, basePath);
         DaisyFarmProjSetImageBase(project, basePath);
-        delete((void*)basePath);
+        delete(basePath);
         *(LorlalorWa.DaisyFarmProj**)((nint)proj + 20) = project;
         *(LorlalorWa.Log**)((nint)proj + 24) = null;
         *(CCC.WString**)((nint)proj + 28) = ToWideString(Path.Combine(folder, name + ".log"));
@@ -87,7 +87,7 @@ internal partial class Module1
     {
         sbyte* name = ToNativeString(key);
         CCC.JsonValue* value = JsonDictGet(dict, name);
-        delete((void*)name);
+        delete(name);
         return value;
     }
 
@@ -95,7 +95,7 @@ internal partial class Module1
     {
         sbyte* name = ToNativeString(key);
         JsonDictSet(dict, name, value);
-        delete((void*)name);
+        delete(name);
     }
 
     internal static unsafe LorlalorWa.DaisyFarmProj* ProjProject(DaisyFarm.ProjController* proj)
@@ -127,7 +127,7 @@ internal partial class Module1
         JsonDictSetNamed(settings, "encoding", JsonScalarInit(NewJsonValue(1), 1, (int)GetEncoding(proj)));
         sbyte* path = ToNativeUtf8(GetProjectFilePath(proj));
         bool written = DaisyFarmProjWrite(ProjProject(proj), path);
-        delete((void*)path);
+        delete(path);
         ProjSaveSettings(proj);
         if (!written)
         {
@@ -157,11 +157,11 @@ internal partial class Module1
         DaisyFarm.ProjController* proj = ProjControllerInit((DaisyFarm.ProjController*)@new(44u), app, path);
         sbyte* file = ToNativeUtf8(GetProjectFilePath(proj));
         LorlalorWa.DaisyFarmProj.ReadStatus status = DaisyFarmProjRead(ProjProject(proj), file);
-        delete((void*)file);
+        delete(file);
         if (status != LorlalorWa.DaisyFarmProj.ReadStatus.Success)
         {
             MessageBox.Show(
-  ((IWin32Window)FormRootGet((gcroot<DaisyFarm.Form1>*)app)),
+  FormRootGet((gcroot<DaisyFarm.Form1>*)app),
   (status == LorlalorWa.DaisyFarmProj.ReadStatus.OpenError ? "プロジェクトファイルが開けません。\n" : "プロジェクトファイルの形式が正しくありません。\n") + path,
   "DAISY Farm",
   MessageBoxButtons.OK,

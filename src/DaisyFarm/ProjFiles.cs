@@ -10,7 +10,7 @@ internal partial class Module1
     {
         sbyte* text = ToNativeUtf8(path);
         bool added = image ? DaisyFarmProjAddImage(ProjProject(proj), text) : DaisyFarmProjAddText(ProjProject(proj), text);
-        delete((void*)text);
+        delete(text);
         if (!added)
         {
             MessageBox.Show(ProjOwnerForm(proj), "既に追加されています。\n" + path, "DAISY Farm", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);

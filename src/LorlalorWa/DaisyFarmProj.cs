@@ -33,7 +33,7 @@ internal partial class Module1
                 member = index < 2 ? (CCC.JsonValue*)JsonArrayInit((CCC.JsonArray*)@new(20u)) : (CCC.JsonValue*)JsonDictInit((CCC.JsonDict*)@new(20u));
                 JsonDictSet(document, name, member);
             }
-            delete((void*)name);
+            delete(name);
             if (*(int*)((nint)member + 4) != kind)
             {
                 return false;
@@ -146,7 +146,7 @@ internal partial class Module1
                 return false;
             }
         }
-        ListAppend((CCC.InnerLinkList*)((nint)list + 8), (void*)value);
+        ListAppend((CCC.InnerLinkList*)((nint)list + 8), value);
         return true;
     }
 

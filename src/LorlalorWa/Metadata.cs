@@ -49,13 +49,13 @@ internal partial class Module1
             }
             for (int index = 0; index < (int)LorlalorWa.Daisy3MetaType.Count; index++)
             {
-                delete((void*)metaNames[index]);
+                delete(metaNames[index]);
                 WStringFree(metaLabels[index]);
-                delete((void*)metaLabels[index]);
+                delete(metaLabels[index]);
             }
-            delete((void*)metaNames);
-            delete((void*)metaLabels);
-            delete((void*)metaMarks);
+            delete(metaNames);
+            delete(metaLabels);
+            delete(metaMarks);
             metaNames = null;
             return true;
         }

@@ -49,8 +49,8 @@ internal partial class Module1
             StringFree(*(CCC.String**)((nint)model + offset));
             delete(*(void**)((nint)model + offset));
         }
-        delete((void*)SyntaxLexer(ModelSyntax(model)));
-        delete((void*)ModelSyntax(model));
+        delete(SyntaxLexer(ModelSyntax(model)));
+        delete(ModelSyntax(model));
     }
 
     // The syntax holds the lexer of its type: Sn knows heading levels 1..n.
@@ -58,8 +58,8 @@ internal partial class Module1
     {
         if (ModelSyntax(model) != null)
         {
-            delete((void*)SyntaxLexer(ModelSyntax(model)));
-            delete((void*)ModelSyntax(model));
+            delete(SyntaxLexer(ModelSyntax(model)));
+            delete(ModelSyntax(model));
         }
         LorlalorWa.Syntax* created = (LorlalorWa.Syntax*)@new(8u);
         LorlalorWa.Lexer* lexer = (LorlalorWa.Lexer*)@new(8u);
@@ -169,14 +169,14 @@ internal partial class Module1
         {
             sbyte* lines = ToNativeUtf8(FromNativeUtf8(StringChars(&target)).Replace("\r\n", "\n").Replace('\r', '\n'));
             StringInit(*(CCC.String**)((nint)text + 4), lines);
-            delete((void*)lines);
+            delete(lines);
             StringFree(&target);
         }
         else
         {
             **(CCC.String**)((nint)text + 4) = target;
         }
-        ListAppend((CCC.InnerLinkList*)((nint)model + 20), (void*)text);
+        ListAppend((CCC.InnerLinkList*)((nint)model + 20), text);
         return text;
     }
 
