@@ -1,6 +1,7 @@
 // Stand-in for the Windows C runtime that the original program linked: its types, the start-up
 // state fields that Module1 names, and the CRT start-up that calls Module1.main. The module
-// start-up functions are declared extern like Module1's own, since no job runs them.
+// start-up functions are declared extern like Module1's own, since the program never runs
+// them.
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

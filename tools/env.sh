@@ -1,4 +1,4 @@
-# Sourced by test.sh and start.sh: the 32-bit Mono of DESIGN.md §1 and a display.
+# Sourced by test.sh and start.sh: the 32-bit Mono and a display.
 mono32=/opt/mono32
 export MONO_CONFIG=$mono32/config
 export LD_LIBRARY_PATH=$mono32/usr/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}

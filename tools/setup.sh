@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Installs what the build, the tests and the start need (DESIGN.md §1); safe to run again.
+# Installs what the build, the tests and the start need; safe to run again.
 set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
 arch=$(dpkg --print-architecture)
