@@ -797,9 +797,9 @@ internal partial class Module1
         *(int*)((nint)proj + 40) = (int)encoding;
     }
 
-    internal static unsafe void SetProjectView(DaisyFarm.ProjController* proj, DaisyFarm.ProjectView view_)
+    internal static unsafe void SetProjectView(DaisyFarm.ProjController* proj, DaisyFarm.ProjectView view)
     {
-        ViewRootAssign((gcroot<DaisyFarm.ProjectView>*)proj, view_);
+        ViewRootAssign((gcroot<DaisyFarm.ProjectView>*)proj, view);
     }
 
     internal static unsafe DaisyFarm.ProjectView GetProjectView(DaisyFarm.ProjController* proj)
