@@ -1727,8 +1727,8 @@ internal partial class Module1
         // 28 bytes is the AppController size. Its fields are read at byte offsets up to 24 (4, 20
         // and 24 are used below).
         DaisyFarm.AppController* memory = (DaisyFarm.AppController*)@new(28u);
-        // The constructed flag frees the raw memory only when AppControllerInit throws. A null allocation passes
-        // a null app on to the form instead of failing.
+        // The constructed flag frees the raw memory only when AppControllerInit throws. A null
+        // allocation passes a null app on to the form instead of failing.
         bool constructed = false;
         DaisyFarm.AppController* app;
         try
@@ -1753,7 +1753,8 @@ internal partial class Module1
         }
         Application.Run(
   new DaisyFarm.Form1(app));
-        // Teardown runs AppControllerFree and then delete, in that order, and only for a non-null app.
+        // Teardown runs AppControllerFree and then delete, in that order, and only for a non-null
+        // app.
         if (app != null)
         {
             AppControllerFree(app);

@@ -5,7 +5,8 @@ internal partial class Module1
 {
     // A JsonValue: +0 vtable slot, +4 kind (0 bool, 1 int, 2 array, 3 string, 4 null, 5 dict),
     // +8 the value, the String* of a string, or the InnerLinkList of an array or a dict. A dict's
-    // elements are pairs (8 bytes): +0 String* key, +4 JsonValue* value. Containers own their values.
+    // elements are pairs (8 bytes): +0 String* key, +4 JsonValue* value. Containers own their
+    // values.
     internal static unsafe CCC.JsonValue* JsonValueInit(CCC.JsonValue* value, int kind)
     {
         *(void**)value = null;

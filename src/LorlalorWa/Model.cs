@@ -4,10 +4,10 @@ using System.Text.RegularExpressions;
 
 internal partial class Module1
 {
-    // Model: +0 Syntax*, +4 GeneratorType, +8 String* output path, +12 String* image path, +16 JsonDict*
-    // metadata, +20 InnerLinkList of SrcText*. Syntax: +0 SyntaxType, +4 Lexer*. Lexer: +0 the
-    // heading levels it knows, +4/+5/+6 span flags ten, period, comma. SrcText: +0 String* name,
-    // +4 String* text.
+    // Model: +0 Syntax*, +4 GeneratorType, +8 String* output path, +12 String* image path,
+    // +16 JsonDict* metadata, +20 InnerLinkList of SrcText*. Syntax: +0 SyntaxType, +4 Lexer*.
+    // Lexer: +0 the heading levels it knows, +4/+5/+6 span flags ten, period, comma. SrcText:
+    // +0 String* name, +4 String* text.
     internal static unsafe partial LorlalorWa.Model* ModelInit(LorlalorWa.Model* model)
     {
         sbyte empty = 0;
